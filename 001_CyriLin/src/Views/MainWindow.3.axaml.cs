@@ -1,0 +1,7 @@
+using Avalonia.Controls;
+
+namespace CyriLin.Views;
+
+public partial class MainWindow : Window
+{
+}

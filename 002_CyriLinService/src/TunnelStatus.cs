@@ -1,0 +1,11 @@
+namespace CyriLin.Service;
+
+/// <summary>
+/// The zero-valued default of this enum is Disconnected.
+/// </summary>
+public enum TunnelStatus
+{
+    Disconnected,
+    Connecting,
+    Connected,
+}
