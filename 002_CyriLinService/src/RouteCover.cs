@@ -55,7 +55,7 @@ internal static class RouteCover
                 {
                     var parsed = CyriLin.Shared.DirectRouteEntry.Parse(entry);
                     if (parsed.Kind !=
-                        CyriLin.Shared.DirectRouteEntryKind.Ipv4)
+                        CyriLin.Shared.DirectRouteKind.Network)
                         throw new ArgumentException();
                     var parts = parsed.Value.Split('/');
                     byte[] bytes = System.Net.IPAddress.Parse(parts[0]).GetAddressBytes();
@@ -111,7 +111,7 @@ internal static class RouteCover
         foreach (string entry in direct)
         {
             var parsed = CyriLin.Shared.DirectRouteEntry.Parse(entry);
-            if (parsed.Kind != CyriLin.Shared.DirectRouteEntryKind.Ipv4)
+            if (parsed.Kind != CyriLin.Shared.DirectRouteKind.Network)
                 throw new ArgumentException("Некорректная подсеть");
             var parts = parsed.Value.Split('/');
             int prefix = int.Parse(parts[1]);

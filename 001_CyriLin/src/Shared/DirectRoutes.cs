@@ -2,17 +2,6 @@ using System.Globalization;
 
 namespace CyriLin.Shared;
 
-/// <summary>The kind of a direct-route value.</summary>
-public enum DirectRouteKind
-{
-    /// <summary>An exact DNS name in its canonicalized ASCII form.</summary>
-    Domain,
-    /// <summary>A wildcard under the exact name, as "*.domain" in text.</summary>
-    DomainSuffix,
-    /// <summary>An address range in CIDR notation.</summary>
-    Network,
-}
-
 /// <summary>A normalized entry from the user's direct route bypass list.</summary>
 public sealed record DirectRouteEntry
 {

@@ -1,0 +1,66 @@
+using System.Diagnostics;
+using System.IO.Pipes;
+
+namespace CyriLin.Service.Tests;
+
+/// <summary>
+/// The service as README starts it: its own process, the engines taken from stubs/ and its data
+/// in a temporary folder.
+/// </summary>
+public sealed class ServiceFixture : IDisposable
+{
+    public static readonly string Root = FindRoot();
+    public readonly string DataDirectory = Directory.CreateTempSubdirectory("cyrilin-service-").FullName;
+    private readonly Process _service;
+
+    public ServiceFixture()
+    {
+        var start = new ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "CyriLinService.dll")}\"")
+        {
+            UseShellExecute = false,
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+        };
+        start.Environment["LANDETRO_BIN_DIR"] = Path.Combine(Root, "stubs");
+        start.Environment["LANDETRO_DATA_DIR"] = DataDirectory;
+        _service = Process.Start(start)!;
+        _service.OutputDataReceived += (_, e) => { if (e.Data is not null) lock (Log) Log.Add(e.Data); };
+        _service.ErrorDataReceived += (_, e) => { if (e.Data is not null) lock (Log) Log.Add(e.Data); };
+        _service.BeginOutputReadLine();
+        _service.BeginErrorReadLine();
+        var deadline = DateTime.UtcNow.AddSeconds(30);
+        while (DateTime.UtcNow < deadline)
+        {
+            try
+            {
+                using var probe = new NamedPipeClientStream(".", "CyriLinTunnel", PipeDirection.InOut);
+                probe.Connect(500);
+                return;
+            }
+            catch (Exception e) when (e is TimeoutException or IOException)
+            {
+                Thread.Sleep(200);
+            }
+        }
+        throw new InvalidOperationException("Служба не открыла канал");
+    }
+
+    public List<string> Log { get; } = new();
+
+    public void Dispose()
+    {
+        _service.Kill(entireProcessTree: true);
+        _service.WaitForExit();
+        Directory.Delete(DataDirectory, recursive: true);
+    }
+
+    private static string FindRoot()
+    {
+        var directory = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(directory.FullName, "CyriLin.sln"))) directory = directory.Parent!;
+        return directory.FullName;
+    }
+}
+
+[CollectionDefinition("service")]
+public sealed class ServiceCollection : ICollectionFixture<ServiceFixture>;
