@@ -8,12 +8,25 @@ public sealed class PipeServiceTests
 {
     private static async Task<(StreamReader Reader, StreamWriter Writer, IDisposable Pipe)> OpenAsync()
     {
-        var pipe = new NamedPipeClientStream(".", "CyriLinTunnel", PipeDirection.InOut, PipeOptions.Asynchronous);
-        await pipe.ConnectAsync(5000);
-        var reader = new StreamReader(pipe);
-        // Первая строка — состояние, которое служба шлёт при подключении.
-        Assert.Equal("""{"event":"status","status":"disconnected"}""", await reader.ReadLineAsync());
-        return (reader, new StreamWriter(pipe) { AutoFlush = true }, pipe);
+        // Вне Windows канал между двумя экземплярами сервера может сбросить подключение:
+        // так же, как клиент приложения, тест подключается заново.
+        for (var attempt = 1; ; attempt++)
+        {
+            var pipe = new NamedPipeClientStream(".", "CyriLinTunnel", PipeDirection.InOut, PipeOptions.Asynchronous);
+            try
+            {
+                await pipe.ConnectAsync(5000);
+                var reader = new StreamReader(pipe);
+                // Первая строка — состояние, которое служба шлёт при подключении.
+                Assert.Equal("""{"event":"status","status":"disconnected"}""", await reader.ReadLineAsync());
+                return (reader, new StreamWriter(pipe) { AutoFlush = true }, pipe);
+            }
+            catch (IOException) when (attempt < 5)
+            {
+                pipe.Dispose();
+                await Task.Delay(200);
+            }
+        }
     }
 
     private static async Task<JsonElement> NextAsync(StreamReader reader, string evt)
