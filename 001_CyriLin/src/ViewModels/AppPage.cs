@@ -2,7 +2,7 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using CyriLin.Model;
+using CyriLin.Models;
 using CyriLin.Services;
 using CyriLin.Shared;
 

@@ -141,7 +141,7 @@ namespace CyriLin.ViewModels
                     case ConnState.Disconnected:
                         // With _adoptedUnknown set, the target's title and detail are hidden.
                         if (_adoptedUnknown) return "Выберите сервер для подключения";
-                        return Target.Kind is TargetKind.Node or TargetKind.MyServer
+                        return Target.Kind is TargetKind.Node or TargetKind.Personal
                             ? $"Нажмите на глобус, чтобы подключиться\nк личному серверу"
                             : $"Нажмите на глобус, чтобы подключиться\nк распределённой ИИ сети LANDETRO";
                     case ConnState.Connecting:
@@ -332,7 +332,7 @@ namespace CyriLin.ViewModels
             UpdateStatus = "Проверяю…";
             try
             {
-                var update = await Updater.CheckAsync(manual: true);
+                var update = await Updater.CheckAsync(force: true);
                 if (update is null)
                 {
                     // A null check result also drops an offer found earlier.
@@ -407,7 +407,7 @@ namespace CyriLin.ViewModels
             // ms, so a 2 s timeout gives about 13 checks; the method returns at the deadline
             // whether or not the tunnel reports Disconnected.
             var deadline = DateTime.UtcNow + timeout;
-            while (DateTime.UtcNow < deadline && _tunnel.Status != TunnelStatus.Disconnected)
+            while (DateTime.UtcNow < deadline && _tunnel.Status != VpnStatus.Disconnected)
                 await Task.Delay(150);
         }
 
@@ -493,20 +493,7 @@ namespace CyriLin.ViewModels
             var cancel = new CancellationTokenSource();
             _sessionWatch = cancel;
             var token = cancel.Token;
-            _ = Task.Run(async () =>
-            {
-                while (!token.IsCancellationRequested)
-                {
-                    // Cancelling the token ends the loop through the cancelled delay; each pass
-                    // recomputes every 20 s.
-                    await Task.Delay(TimeSpan.FromSeconds(20), token).ConfigureAwait(false);
-                    string? text;
-                    text = Corporate?.SessionStatus(DateTimeOffset.Now);
-                    // A null status ends the watch after calling KickOffClicked.
-                    if (text == null) { KickOffClicked(); return; }
-                    SessionWarning = text;
-                }
-            }, token);
+            _ = Task.Run(() => VerifyLiveAsync(token), token);
         }
 
         /// Политика компании для туннеля в виде JSON; null — политики нет.

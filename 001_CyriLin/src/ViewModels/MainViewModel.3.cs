@@ -248,6 +248,9 @@ public partial class MainViewModel : ViewModelBase
                 }
                 var wasActive = ConnState != ConnState.Disconnected;
                 ConnState = ConnState.Disconnected;
+                if (wasActive && _connectedSince is not null)
+                    History.Insert(0, new HistoryItem(Target.Title, _tunnel.LastError ?? "отключено", ElapsedText,
+                        DateTime.Now.ToString("HH:mm", CultureInfo.InvariantCulture)));
                 _personalStatusUnknown = false;
                 _pendingDirectRoutes = null;
                 _connectedSince = null;
@@ -281,6 +284,8 @@ public partial class MainViewModel : ViewModelBase
                         break;
                     }
                 }
+                AutoExhausted = !_adoptedUnknown && ConnectMode == ConnectMode.Auto && _autoTriedBoth
+                    && ConnectionError is not null;
                 // Reconnects only after unexpected drops of connections this client started
                 // itself.
                 if (unexpected && AutoReconnectEnabled && !_adoptedUnknown) ScheduleReconnect();
@@ -475,7 +480,9 @@ public partial class MainViewModel : ViewModelBase
         }
         var personal = (newTarget ?? Target).Kind is TargetKind.Personal or TargetKind.PersonalAuto;
         var chosenPersonal = personal
-            ? PersonalProfiles.FirstOrDefault(profile => profile.Id == (newTarget ?? Target).PersonalId)
+            ? PersonalProfiles.FirstOrDefault(profile => profile.Id == ((newTarget ?? Target).Kind == TargetKind.PersonalAuto
+                ? _activePersonalId
+                : (newTarget ?? Target).PersonalId))
             : null;
         if (personal && (IsCorporate || chosenPersonal is null))
         {
@@ -521,196 +528,40 @@ public partial class MainViewModel : ViewModelBase
         ElapsedText = "00:00:00";
         ConnState = ConnState.Connecting;
         ConnectionError = null;
-        _ = Task.Run(async () =>
+        // Every refusal puts back the state saved above, so whatever ran before keeps showing.
+        void RollBack()
         {
-            var reserveConnecting = Target.Kind == TargetKind.Reserve;
-            var rollback = ConnectionTransition.Capture(
-                previousTarget,
-                previousPreferredTarget,
-                previousConnState,
-                previousPersonalStatusUnknown,
-                previousConnectedSince,
-                previousElapsedText,
-                previousExplicitConnection,
-                previousAdoptedUnknown,
-                reserveConnecting,
-                _expectedDisconnect,
-                _switchingChannels,
-                previousExpectedDisconnect,
-                previousSwitchingChannels,
-                previousBeforeReserve);
-            // Any running capture is stopped before a new one is opened. A null capture skips the
-            // tunnel start, which then counts as failed.
-            await EnsureCaptureStopAsync();
-            var captured = OpenPacketCapture();
-
-            var personalStart = chosenPersonal;
-            var preparedPath = personalStart is null
-                ? null
-                : await PersonalServerStore.PreparePathAsync(personalStart);
-            // A personal server whose path could not be prepared never reaches the tunnel. State
-            // rolls back, and the error is shown only if the same session and target kind are
-            // still current.
-            if (personalStart is not null && preparedPath is null)
-            {
-                var connectedBeforePrepare = _connectedSince is not null;
-                await Dispatcher.UIThread.InvokeAsync(() =>
-                {
-                    ApplyConnectionTransition(
-                        ConnectionDisposition.Failed,
-                        _sessionGeneration,
-                        connectionGeneration,
-                        rollback,
-                        allowConnectedReserveRollback: connectedBeforePrepare);
-                    if (_sessionGeneration == connectionGeneration &&
-                        Target.Kind == previousTarget.Kind && ConnState != ConnState.Disconnected)
-                        Fail("Подготовка личного сервера не удалась");
-                });
-                return;
-            }
-            var started = captured is not null
-                && await _tunnel.StartAsync(
-                    _xrayConfigsJson, ResolveAwgConfig(), Session.XrayConfigPath,
-                    personalStart?.WireRouting ?? Target.RoutingMode(Target.Kind),
-                    personalStart?.WireMixed ?? Target.MixedMode(Target.Kind),
-                    personalStart is null
-                        ? TargetKind.Personal
-                        : personalStart.Kind == PersonalServerKind.WireGuard ? TargetKind.Personal : TargetKind.PersonalDeviceXray,
-                    personalStart?.ConnectionString ?? Target.Region,
-                    personalStart is null
-                        ? Session.DirectXraySettingsJson(CurrentAwgProfile)
-                        : personalStart.Kind == PersonalServerKind.WireGuard
-                            ? PersonalServerStore.DirectDeviceSettings(personalStart.ConnectionString)
-                            : Session.AutomaticRoutingJson(PersonalServerStore.RulesDirectory),
-                    LocalSocksPort,
-                    preparedPath);
-
-            if (captured is not null) _packetCapture.Stop();
-            var disposition = ConnectionTransition.Settle(started ? TunnelStart.Started : TunnelStart.Failed);
-            Dispatcher.UIThread.Post(() =>
-            {
-                // A result that belongs to an older session is ignored.
-                if (_sessionGeneration != connectionGeneration) return;
-                if (disposition == ConnectionDisposition.Connected)
-                {
-                    _switchingChannels = false;
-                    ConnState = ConnState.Connected;
-                    ConnectionError = null;
-                    _connectedSince = DateTime.UtcNow;
-                    _elapsedTimer?.Start();
-                    UpdateElapsed();
-                }
-                else if (disposition == ConnectionDisposition.Cancelled && !_switchingChannels)
-                {
-                    ConnState = ConnState.Disconnected;
-                    _connectedSince = null;
-                    ElapsedText = "00:00:00";
-                }
-            });
-            await Dispatcher.UIThread.InvokeAsync(() =>
-            {
-                if (disposition == ConnectionDisposition.Connected)
-                    RestorePersonalByEndpoint();
-                else
-                    ApplyConnectionTransition(
-                        disposition,
-                        _sessionGeneration,
-                        connectionGeneration,
-                        rollback,
-                        allowConnectedReserveRollback: disposition != ConnectionDisposition.Connected);
-                if (disposition is ConnectionDisposition.Failed or ConnectionDisposition.Cancelled && captured is null)
-                    ShowToast("Не удалось включить элиминацию протоколов", 8);
-                if (disposition == ConnectionDisposition.Failed)
-                {
-                    Fail(personalStart is not null && !preparedPath!.ErrorSafeForHumans
-                        ? "Внутренняя ошибка запуска личного сервера"
-                        : _tunnel.LastError ?? "Xray не запустился");
-                }
-                else if (disposition == ConnectionDisposition.Connected)
-                {
-                    // The routes requested at connect time become pending. They count as applied
-                    // only after a later Connecting and Connected pair in ApplyVpnStatus.
-                    var requestedRoutes = RequestedDirectRoutes();
-                    _pendingDirectRoutes = requestedRoutes;
-                    _routeSawConnecting = false;
-                    NotifyDirectRoutes();
-                    CloseTun();
-                    var connectedTarget = personalStart is null ? Target : null;
-                    Session.RememberConnection(
-                        targetKind: personalStart?.Kind == PersonalServerKind.WireGuardEmbedded
-                            ? TargetKind.Personal
-                            : personalStart?.AutomaticProtocol is { } automaticProtocol
-                                ? automaticProtocol == PersonalAutomaticProtocol.Xray
-                                    ? TargetKind.PersonalDeviceXray
-                                    : TargetKind.PersonalAuto
-                                : null,
-                        personalTransport: personalStart?.Transport,
-                        personalConnection: personalStart?.AutomaticProtocol is { }
-                            ? personalStart.ConnectionString : null,
-                        personalName: personalStart?.Name,
-                        personalActiveProtocol: personalStart?.AutomaticProtocol,
-                        personalId: personalStart?.Id,
-                        target: connectedTarget?.Kind,
-                        preferred: connectedTarget?.Kind is TargetKind.Protus or TargetKind.Balancer
-                            ? connectedTarget.Kind : null,
-                        connectMode: connectedTarget is not null ? ConnectMode : null,
-                        reserveKind: personalStart?.Kind == PersonalServerKind.WireGuardEmbedded &&
-                            personalStart.Transport == PersonalTransport.Tcp ? "TCP"
-                            : personalStart?.Kind == PersonalServerKind.WireGuardEmbedded ? "noTun"
-                            : null,
-                        directRoutes: requestedRoutes);
-                }
-                else
-                {
-                    // On failure or cancellation, the target from before Reserve is restored. Any
-                    // reconnect loop is cancelled and its backoff reset.
-                    _beforeReserve = ConnectionTransition.RestoreReserve(
-                        disposition,
-                        connectedBeforePrepare: _connectedSince is not null,
-                        reserveConnecting,
-                        rollback.BeforeReserve);
-                    if (_beforeReserve is not null) Target = _beforeReserve;
-                    _reconnect?.Cancel();
-                    _reconnect = null;
-                    _reconnectAttempt = 0;
-                }
-            });
-        });
-    }
-
-    /// <summary>
-    /// Matches the connected endpoint back to a saved profile. When the endpoint equals a
-    /// remembered one, it tries the saved connection string, then the name, then the endpoint
-    /// label. Otherwise it tries the endpoint label only. With no match, the active profile is left
-    /// unchanged and a message is shown.
-    /// </summary>
-    private void RestorePersonalByEndpoint()
-    {
-        if (Target.Kind is not (TargetKind.Personal or TargetKind.PersonalAuto)) return;
-        var endpoint = _host is null ? null : $"{_host}:{_port}";
-        var restored = endpoint is null ? null
-            : Session.PersonalName is { Length: > 0 } savedName
-              && (endpoint == _endpoint || endpoint == _endpointV6 || endpoint == Session.PersonalEndpoint)
-                ? PersonalServerStore.FindByConnection(Session.PersonalConnectionString)
-                ?? PersonalProfiles.FirstOrDefault(candidate => candidate.Name == savedName)
-                ?? PersonalProfiles.FirstOrDefault(candidate => PersonalServerStore.EndpointLabel(candidate) == endpoint)
-                : PersonalProfiles.FirstOrDefault(candidate => PersonalServerStore.EndpointLabel(candidate) == endpoint);
-        if (restored is null)
-        {
-            PersonalMessage = endpoint is null
-                ? "Личный сервер подключён, адрес требует проверки"
-                : $"Личный сервер подключён, сохранённый адрес не совпал ({endpoint})";
-            return;
+            Target = previousTarget;
+            _preferredTarget = previousPreferredTarget;
+            _personalStatusUnknown = previousPersonalStatusUnknown;
+            _connectedSince = previousConnectedSince;
+            ElapsedText = previousElapsedText;
+            _explicitConnection = previousExplicitConnection;
+            _adoptedUnknown = previousAdoptedUnknown;
+            _expectedDisconnect = previousExpectedDisconnect;
+            _switchingChannels = previousSwitchingChannels;
+            _beforeReserve = previousBeforeReserve;
+            _pendingDirectRoutes = null;
+            _rejectPendingSwitch = null;
+            ConnState = previousConnState;
         }
-        _activePersonalId = restored.Id;
-        _activePersonalName = restored.Name;
-        _activePersonalProtocol = (_activeTargetKind ?? Target.Kind) == TargetKind.Personal
-            ? PersonalAutomaticProtocol.WireGuard
-            : PersonalAutomaticProtocol.Xray;
-        _activePersonalEndpoint = endpoint;
-        _personalActiveDirty = true;
-        PersonalServerStore.Remember(restored, Target.Kind);
-        PersonalMessage = null;
+        void Reject(string message)
+        {
+            if (_sessionGeneration != connectionGeneration) return;
+            RollBack();
+            ConnectionError = message;
+        }
+        _ = SwitchChannelAsync(
+            personal,
+            chosenPersonal,
+            connectionGeneration,
+            Reject,
+            RollBack,
+            () => Reject(CorporateBlockText),
+            () => { RollBack(); CurrentPage = AppPage.Auth; },
+            () => (IsCorporate ? [] : _savedDirectRoutes.ToArray(), IsCorporate, PolicyForTunnel(), !ReserveDeniedByCompany),
+            () => Reject("В Резерве нельзя применить домен с поддоменами. Выберите основной канал."),
+            () => Reject(_tunnel.LastError ?? "Служба LANDETRO Connect не отвечает — переустановите приложение"));
     }
 
     /// <summary>

@@ -28,7 +28,7 @@ public partial class MainViewModel : ViewModelBase
                 if (next.Count >= 100 || next.Any(p => p.Server == item.Server)) throw new ArgumentException();
                 // A single server takes the edited preview name. New servers always start outside
                 // Auto.
-                next.Add(new(Guid.NewGuid(), _personalPreview.Count == 1 ? PersonalPreviewName : item.Name, false, item.Server).Validated());
+                next.Add(new PersonalProfile(Guid.NewGuid(), _personalPreview.Count == 1 ? PersonalPreviewName : item.Name, false, item.Server).Validated());
             }
             // Save runs before the visible list changes, so a failed save leaves the list as it
             // was.
@@ -49,7 +49,7 @@ public partial class MainViewModel : ViewModelBase
         if (IsCorporate || !_personalStoreReadable) return;
         // Deleting is also blocked while the status is unknown and direct routes are still
         // pending.
-        if (delete && (ConnState != ConnState.Off || _personalStatusUnknown && _pendingDirectRoutes != null))
+        if (delete && (ConnState != ConnState.Disconnected || _personalStatusUnknown && _pendingDirectRoutes != null))
         { PersonalMessage = "Сначала отключите VPN"; return; }
         try
         {

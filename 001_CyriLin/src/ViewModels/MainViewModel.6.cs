@@ -4,7 +4,6 @@ using System.Text.Json;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using CyriLin.Dialogs;
 using CyriLin.Models;
 using CyriLin.Services;
 
@@ -14,19 +13,26 @@ public partial class MainViewModel : ViewModelBase
 {
     private static readonly TimeSpan StoredPolicyMaxAge = TimeSpan.FromDays(7);
 
-    public void ShowToast(string text, int seconds)
+    /// <summary>Connections that ended, newest first.</summary>
+    public System.Collections.ObjectModel.ObservableCollection<HistoryItem> History { get; } = new();
+
+    /// <summary>Auto mode has failed on both channels.</summary>
+    [ObservableProperty] private bool _autoExhausted;
+
+    /// <summary>The measured latency of the node in use; null while unknown.</summary>
+    public int? CurrentLatencyMs =>
+        Target.Node is { } node && _nodeLatency.TryGetValue(node.Endpoint, out var ms) ? ms : null;
+
+    /// <summary>Starts Auto over from the balancer, with both channels to try again.</summary>
+    [RelayCommand]
+    private void RestartAuto()
     {
-        Toast = text;
-        var cancel = _toastCts?.Token ?? System.Threading.CancellationToken.None;
-        _ = Task.Run(async () =>
-        {
-            try
-            {
-                await Task.Delay(TimeSpan.FromSeconds(seconds), cancel).ConfigureAwait(false);
-                Dispatcher.UIThread.Post(() => Toast = null);
-            }
-            catch (OperationCanceledException) { }
-        }, cancel);
+        AutoExhausted = false;
+        _autoFellBackToProtus = false;
+        _autoTriedBoth = false;
+        _adoptedUnknown = false;
+        ConnectMode = ConnectMode.Auto;
+        Connect(ConnectionTarget.Balancer);
     }
 
     #region Автообновление

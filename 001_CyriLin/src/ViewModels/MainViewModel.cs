@@ -74,35 +74,25 @@ namespace CyriLin.ViewModels
         [ObservableProperty] private AppAppearance _appearance;
         [ObservableProperty] private bool _isEmailLoginOpen;
         [ObservableProperty] private CorporateAccess? _corporate;
-        [ObservableProperty] private bool _corporateFromStorage;
-        [ObservableProperty] private DateTimeOffset? _corporateSavedAt;
-        [ObservableProperty] private string? _sessionWarning;
         private CancellationTokenSource? _sessionWatch;
         private AvailableUpdate? _update;
         private IReadOnlyList<string>? _appliedDirectRoutes;
         private IReadOnlyList<string>? _pendingDirectRoutes;
         private bool _routeSawConnecting;
-        [ObservableProperty] private bool _directRouteIncludeSubdomains;
-        [ObservableProperty] private string? _directRouteMessage;
         private Guid _activePersonalId;
         private byte[]? _personalRevision;
         private bool _personalAutoSwitching;
         private bool _personalAutoExhausted;
-        [ObservableProperty] private string? _personalMessage;
 
         private List<DirectNode> _directNodes = new List<DirectNode>();
         private readonly Dictionary<string, int> _nodeLatency = new Dictionary<string, int>();
         private ConnectionTarget _preferredTarget = ConnectionTarget.Balancer;
         private bool _directStoreReadable = true;
         private IReadOnlyList<string> _savedDirectRoutes = Array.Empty<string>();
-        [ObservableProperty] private string _directRouteInput = "";
         private IReadOnlyList<PersonalImport> _personalPreview = Array.Empty<PersonalImport>();
         private readonly Queue<Guid> _personalAutoQueue = new Queue<Guid>();
         private bool _personalStatusUnknown = true;
         private bool _personalStoreReadable = true;
-        [ObservableProperty] private string _personalImportText = "";
-        [ObservableProperty] private string _personalPreviewText = "";
-        [ObservableProperty] private string _personalPreviewName = "";
 
         /// <summary>The shared "main channel is dead, here's the way out"
         /// Russian instruction.</summary>
@@ -200,8 +190,14 @@ namespace CyriLin.ViewModels
             // Runs after adoption has been posted, so the subscription check follows the tunnel
             // state lookup, not the other way round.
             await RefreshSubscriptionAsync().ConfigureAwait(false);
+            if (Session.ConnectAtStart)
+                Dispatcher.UIThread.Post(() =>
+                {
+                    if (AuthStage == AuthStage.LoggedIn && ConnState == ConnState.Disconnected && !_adoptedUnknown)
+                        Connect();
+                });
             StartSubscriptionWatch();
-            StartUpdateWatch();
+            _ = RunUpdateChecksAsync();
         }
 
         private async Task SilentUpdateCheckAsync()

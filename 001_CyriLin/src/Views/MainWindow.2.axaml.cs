@@ -6,7 +6,6 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
-using CyriLin.Controls;
 using CyriLin.ViewModels;
 
 namespace CyriLin.Views;

@@ -72,9 +72,12 @@ public partial class MainWindow : Window {
     }
 
     /// <summary>
-    /// Returns true only when the confirm button closes the dialog.
+    /// Returns true only when the confirm button closes the dialog, or at once while asking is off.
     /// </summary>
     private async Task<bool> Confirm(string title, string message) {
+        if (!Session.AskBeforeConnect) {
+            return true;
+        }
         var cancel = new Button { Content = "Отмена", MinHeight = 44 };
         var confirm = new Button { Content = "Подключить", MinHeight = 44 };
         var dialog = new Window {
@@ -137,14 +140,14 @@ public partial class MainWindow : Window {
             && box.DataContext is PersonalProfile profile
             && DataContext is MainViewModel vm) {
             // IsChecked is bool?, so an indeterminate (null) state counts as not auto-connect.
-            vm.UpdatePersonal(profile, isAutoConnect: box.IsChecked == true);
+            vm.UpdatePersonal(profile, include: box.IsChecked == true);
         }
     }
 
     private void OnDeletePersonal(object? sender, RoutedEventArgs e) {
         if (sender is Button { DataContext: PersonalProfile profile }
             && DataContext is MainViewModel vm) {
-            vm.UpdatePersonal(profile, remove: true);
+            vm.UpdatePersonal(profile, delete: true);
         }
     }
 

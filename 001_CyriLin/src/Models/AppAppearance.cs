@@ -1,0 +1,4 @@
+namespace CyriLin.Models;
+
+/// Внешний вид приложения.
+public enum AppAppearance { System, Light, Dark }

@@ -1,0 +1,4 @@
+namespace CyriLin.Models;
+
+/// Этап входа в аккаунт.
+public enum AuthStage { Idle, WaitingForTelegram, NoSubscription, LoggedIn }
