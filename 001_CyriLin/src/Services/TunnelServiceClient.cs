@@ -181,7 +181,7 @@ public sealed class TunnelServiceClient : ITunnelController
                     break;
 
                 case "progress":
-                    Progress = doc.RootElement.TryGetProperty("text", out var t) ? t.GetString() : null;
+                    Progress = doc.RootElement.TryGetProperty("message", out var t) ? t.GetString() : null;
                     ProgressChanged?.Invoke(Progress);
                     break;
 
