@@ -63,6 +63,7 @@ public partial class MainWindow : Window
             ConnState.Disconnecting => "ОТКЛЮЧЕНИЕ…",
             _ => "ПОДКЛЮЧИТЬ",
         };
+        this.FindControl<TextBlock>("ConnectionSummary")!.Text = vm.ConnectionStep ?? vm.StatusDetail;
         this.FindControl<Border>("HistoryPanel")!.IsVisible = vm.History.Count > 0;
         this.FindControl<Border>("DpiExhaustedOverlay")!.IsVisible = vm.AutoExhausted;
         this.FindControl<PingArcControl>("PingArc")!.LatencyMs = vm.CurrentLatencyMs;
