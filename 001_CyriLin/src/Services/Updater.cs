@@ -7,7 +7,10 @@ namespace CyriLin.Services;
 /// Проверка, скачивание и запуск обновлений приложения.
 public static class Updater
 {
-    private const string ManifestUrl = "https://downloads.vendor.example/apps/win/latest.json";
+    /// The manifest's address; LANDETRO_UPDATE_URL points it elsewhere.
+    private static string ManifestUrl =>
+        Environment.GetEnvironmentVariable("LANDETRO_UPDATE_URL") is { Length: > 0 } url
+            ? url : "https://downloads.vendor.example/apps/win/latest.json";
     private static readonly TimeSpan MinimumInterval = TimeSpan.FromDays(1);
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(20) };
     private static DateTime _lastCheck = DateTime.MinValue;

@@ -1,0 +1,184 @@
+using System.Net;
+using System.Net.Http;
+using Avalonia.Headless.XUnit;
+using CyriLin.Models;
+using CyriLin.Services;
+using CyriLin.ViewModels;
+
+namespace CyriLin.Tests;
+
+/// <summary>The account jobs through MainViewModel and AuthApi against the account stand-in.</summary>
+[Collection("accounts")]
+public sealed class AccountTests(AccountFixture api)
+{
+    private static readonly HttpClient Http = new();
+
+    private async Task<MainViewModel> SignedInByEmailAsync(string email)
+    {
+        var vm = new MainViewModel { EmailInput = email };
+        await vm.RequestEmailCodeCommand.ExecuteAsync(null);
+        Assert.True(vm.EmailCodeSent);
+        vm.EmailCodeInput = api.Code(email);
+        await vm.VerifyEmailCodeCommand.ExecuteAsync(null);
+        return vm;
+    }
+
+    [AvaloniaFact]
+    public async Task EmailSignInRefusesAWrongCodeThenSignsIn()
+    {
+        api.Use();
+        var vm = new MainViewModel { EmailInput = "not-an-address" };
+        await vm.RequestEmailCodeCommand.ExecuteAsync(null);
+        Assert.Equal("Проверьте адрес почты", vm.EmailError);
+
+        vm.EmailInput = "anna@example.com";
+        await vm.RequestEmailCodeCommand.ExecuteAsync(null);
+        var code = api.Code("anna@example.com");
+        vm.EmailCodeInput = code == "000000" ? "000001" : "000000";
+        await vm.VerifyEmailCodeCommand.ExecuteAsync(null);
+        Assert.Equal("Неверный код", vm.EmailError);
+
+        vm.EmailCodeInput = code;
+        await vm.VerifyEmailCodeCommand.ExecuteAsync(null);
+        Assert.Equal(AuthStage.LoggedIn, vm.AuthStage);
+        Assert.Equal("@anna", vm.AccountTitle);
+        Assert.True(vm.HasProtusKey);
+    }
+
+    [AvaloniaFact]
+    public async Task ExpiredCodeAsksForANewOne()
+    {
+        api.Use();
+        var vm = new MainViewModel { EmailInput = "late@example.com" };
+        await vm.RequestEmailCodeCommand.ExecuteAsync(null);
+        vm.EmailCodeInput = api.Code("late@example.com");
+        await Task.Delay(3500);
+        await vm.VerifyEmailCodeCommand.ExecuteAsync(null);
+        Assert.Equal("Код истёк — запросите новый", vm.EmailError);
+        Assert.False(vm.EmailCodeSent);
+    }
+
+    [AvaloniaFact]
+    public async Task TelegramSignInWaitsForTheBot()
+    {
+        api.Use();
+        var token = AuthApi.NewLoginToken();
+        var poll = AuthApi.PollLoginAsync(token, CancellationToken.None);
+        await Task.Delay(500);
+        Assert.False(poll.IsCompleted);
+        (await Http.GetAsync(AuthApi.DeepLink(token).Replace("/bot/?", "/bot/anna?"))).EnsureSuccessStatusCode();
+
+        var vm = new MainViewModel();
+        vm.HandleAuthResult(await poll);
+        Assert.Equal(AuthStage.LoggedIn, vm.AuthStage);
+        Assert.Equal("anna", vm.TelegramUsername);
+
+        var newcomer = AuthApi.NewLoginToken();
+        (await Http.GetAsync(AuthApi.DeepLink(newcomer).Replace("/bot/?", "/bot/newcomer?"))).EnsureSuccessStatusCode();
+        Assert.IsType<AuthResult.NoSubscription>(await AuthApi.PollLoginAsync(newcomer, CancellationToken.None));
+    }
+
+    [AvaloniaFact]
+    public async Task RefreshFillsTheProfileAndTheNetworkNodes()
+    {
+        api.Use();
+        var vm = await SignedInByEmailAsync("anna@example.com");
+        await vm.RefreshSubscriptionInteractivelyCommand.ExecuteAsync(null);
+        Assert.Equal("Статус обновлён", vm.Toast);
+        Assert.Equal("● Активна", vm.SubscriptionStatusText);
+        Assert.Equal("1.0 ГБ", vm.TrafficUsedText);
+        Assert.Equal("без ограничений", vm.TrafficLimitText);
+        Assert.Equal(["nl.example:443", "fi.example:443"], vm.Servers.Select(row => row.Node.Endpoint).Order().Reverse());
+    }
+
+    [AvaloniaFact]
+    public async Task CorporateAccountDeniesReserveAndPersonalServers()
+    {
+        api.Use();
+        var vm = await SignedInByEmailAsync("staff@company.example");
+        Assert.Equal("ООО Пример", vm.AccountTitle);
+        Assert.True(vm.ReserveDeniedByCompany);
+        vm.ToggleReserveCommand.Execute(null);
+        Assert.False(vm.IsReserveConfirmOpen);
+        Assert.Equal(CorporateAccess.ReserveDeniedMessage, vm.Toast);
+        vm.OpenPersonalServersCommand.Execute(null);
+        Assert.Equal("Личные серверы недоступны в корпоративном доступе", vm.Toast);
+        Assert.False(vm.IsPersonalServersPage);
+    }
+
+    [AvaloniaFact]
+    public async Task RestartRestoresTheSessionUntilSignOut()
+    {
+        api.Use();
+        var vm = await SignedInByEmailAsync("anna@example.com");
+        var restarted = new MainViewModel();
+        Assert.Equal(AuthStage.LoggedIn, restarted.AuthStage);
+        Assert.Equal("anna", restarted.TelegramUsername);
+        Assert.True(await restarted.RefreshSubscriptionAsync());
+
+        restarted.SignOutCommand.Execute(null);
+        Assert.Equal(AuthStage.Idle, new MainViewModel().AuthStage);
+    }
+
+    [AvaloniaFact]
+    public async Task RevokedSessionSignsTheClientOut()
+    {
+        api.Use();
+        var vm = await SignedInByEmailAsync("anna@example.com");
+        (await Http.PostAsync(api.Url + "admin/revoke?account=anna", null)).EnsureSuccessStatusCode();
+        Assert.False(await vm.RefreshSubscriptionAsync());
+        Assert.Equal(AuthStage.Idle, vm.AuthStage);
+        Assert.Equal("Доступ отозван — учётной записи больше нет. Войдите заново", vm.SignOutNotice);
+    }
+
+    [AvaloniaFact]
+    public async Task DeletedAccountEndsItsSessions()
+    {
+        api.Use();
+        var newcomer = await SignedInByEmailAsync("nobody-yet@example.com");
+        Assert.Equal(AuthStage.NoSubscription, newcomer.AuthStage);
+        var vm = await SignedInByEmailAsync("leaving@example.com");
+        var token = Session.Load()!.SessionToken!;
+        await vm.DeleteAccountCommand.ExecuteAsync(null);
+        Assert.Equal(AuthStage.Idle, vm.AuthStage);
+        Assert.IsType<AuthResult.SessionRevoked>(await AuthApi.RefreshAsync(token));
+    }
+
+    [AvaloniaFact]
+    public async Task UpdateIsOfferedAndItsDownloadCheckedAgainstSha256()
+    {
+        api.Use();
+        var vm = new MainViewModel();
+        await vm.CheckForUpdatesCommand.ExecuteAsync(null);
+        Assert.True(vm.HasUpdate);
+        Assert.Equal("Доступна версия 1.0.1 — нажмите, чтобы обновить", vm.UpdateStatus);
+
+        var update = (await Updater.CheckAsync(force: true))!;
+        var setup = await Updater.DownloadAsync(update, new Progress<double>(), CancellationToken.None);
+        Assert.Equal("CyriLin-Setup.exe", Path.GetFileName(setup));
+        await Assert.ThrowsAsync<InvalidOperationException>(() =>
+            Updater.DownloadAsync(update with { Sha256 = new string('0', 64) }, new Progress<double>(), CancellationToken.None));
+    }
+
+    [Fact]
+    public async Task AuthApiReportsANetworkDownAndAMalformedReply()
+    {
+        Harness.FreshProfile("http://127.0.0.1:9/");
+        Assert.IsType<AuthResult.Failed>(await AuthApi.RefreshAsync("token"));
+        Assert.Equal(RequestCodeResult.NetworkError, await AuthApi.RequestEmailCodeAsync("anna@example.com"));
+        Assert.IsType<VerifyCodeResult.NetworkError>(await AuthApi.VerifyEmailCodeAsync("anna@example.com", "123456"));
+
+        using var listener = new HttpListener();
+        var url = api.Url.Replace(new Uri(api.Url).Port.ToString(), (new Uri(api.Url).Port + 1).ToString());
+        listener.Prefixes.Add(url);
+        listener.Start();
+        _ = Task.Run(async () =>
+        {
+            var context = await listener.GetContextAsync();
+            context.Response.OutputStream.Write("не JSON"u8);
+            context.Response.Close();
+        });
+        Harness.FreshProfile(url);
+        Assert.Equal(new AuthResult.Failed("Сервер прислал непонятный ответ"), await AuthApi.RefreshAsync("token"));
+    }
+}
