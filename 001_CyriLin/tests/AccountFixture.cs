@@ -27,7 +27,7 @@ public sealed class AccountFixture : IDisposable
             RedirectStandardOutput = true,
             UseShellExecute = false,
         };
-        start.Environment["LANDETRO_STUB_CODE_SECONDS"] = "3";
+        start.Environment["LANDETRO_STUB_CODE_SECONDS"] = "8";
         _server = Process.Start(start)!;
         _server.OutputDataReceived += (_, e) => { if (e.Data is not null) lock (_console) _console.Add(e.Data); };
         _server.BeginOutputReadLine();
@@ -47,12 +47,22 @@ public sealed class AccountFixture : IDisposable
         Environment.SetEnvironmentVariable("LANDETRO_UPDATE_URL", Url + "update/latest.json");
     }
 
-    /// <summary>The last code the stand-in printed for the address.</summary>
-    public string Code(string email)
+    /// <summary>The codes the stand-in has printed for the address so far.</summary>
+    public List<string> Codes(string email)
     {
         lock (_console)
             return _console.Select(line => Regex.Match(line, $"код для {Regex.Escape(email)}: (\\d+)"))
-                .Last(match => match.Success).Groups[1].Value;
+                .Where(match => match.Success).Select(match => match.Groups[1].Value).ToList();
+    }
+
+    /// <summary>Requests a code for the address and returns it as the stand-in prints it.</summary>
+    public async Task<string> CodeAfter(string email, Func<Task> request)
+    {
+        var seen = Codes(email).Count;
+        await request();
+        // The console line may arrive a moment after the HTTP answer.
+        for (var attempt = 0; attempt < 100 && Codes(email).Count == seen; attempt++) await Task.Delay(50);
+        return Codes(email)[^1];
     }
 
     public void Dispose() => _server.Kill();

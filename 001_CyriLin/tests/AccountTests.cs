@@ -16,9 +16,8 @@ public sealed class AccountTests(AccountFixture api)
     private async Task<MainViewModel> SignedInByEmailAsync(string email)
     {
         var vm = new MainViewModel { EmailInput = email };
-        await vm.RequestEmailCodeCommand.ExecuteAsync(null);
+        vm.EmailCodeInput = await api.CodeAfter(email, () => vm.RequestEmailCodeCommand.ExecuteAsync(null));
         Assert.True(vm.EmailCodeSent);
-        vm.EmailCodeInput = api.Code(email);
         await vm.VerifyEmailCodeCommand.ExecuteAsync(null);
         return vm;
     }
@@ -32,8 +31,7 @@ public sealed class AccountTests(AccountFixture api)
         Assert.Equal("Проверьте адрес почты", vm.EmailError);
 
         vm.EmailInput = "anna@example.com";
-        await vm.RequestEmailCodeCommand.ExecuteAsync(null);
-        var code = api.Code("anna@example.com");
+        var code = await api.CodeAfter("anna@example.com", () => vm.RequestEmailCodeCommand.ExecuteAsync(null));
         vm.EmailCodeInput = code == "000000" ? "000001" : "000000";
         await vm.VerifyEmailCodeCommand.ExecuteAsync(null);
         Assert.Equal("Неверный код", vm.EmailError);
@@ -50,9 +48,9 @@ public sealed class AccountTests(AccountFixture api)
     {
         api.Use();
         var vm = new MainViewModel { EmailInput = "late@example.com" };
-        await vm.RequestEmailCodeCommand.ExecuteAsync(null);
-        vm.EmailCodeInput = api.Code("late@example.com");
-        await Task.Delay(3500);
+        vm.EmailCodeInput = await api.CodeAfter("late@example.com", () => vm.RequestEmailCodeCommand.ExecuteAsync(null));
+        // The stand-in runs with codes that live eight seconds.
+        await Task.Delay(8500);
         await vm.VerifyEmailCodeCommand.ExecuteAsync(null);
         Assert.Equal("Код истёк — запросите новый", vm.EmailError);
         Assert.False(vm.EmailCodeSent);

@@ -4,6 +4,8 @@ using Avalonia.Threading;
 using CyriLin.Services;
 
 [assembly: AvaloniaTestApplication(typeof(CyriLin.Tests.Harness))]
+// One application for the whole run: view models of earlier tests still post to its dispatcher.
+[assembly: AvaloniaTestIsolation(AvaloniaTestIsolationLevel.PerAssembly)]
 // Every test points the client's data folder somewhere of its own through the environment.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 

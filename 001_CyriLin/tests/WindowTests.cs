@@ -204,6 +204,8 @@ public sealed class WindowTests
         Harness.SignedIn();
         var tunnel = new MockTunnelController();
         var (window, vm) = Open(new MainViewModel(tunnel));
+        // No reconnect loop outlives the test.
+        vm.AutoReconnectEnabled = false;
         vm.ToggleConnectionCommand.Execute(null);
         await Harness.Until(() => vm.ConnState == ConnState.Connected);
         Assert.False(Find<Border>(window, "HistoryPanel").IsVisible);
