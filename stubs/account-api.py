@@ -39,6 +39,9 @@ def new_session(owner):
     return {"session": token}
 
 class Handler(BaseHTTPRequestHandler):
+    # Keeps connections open as the client's pooled HttpClient expects.
+    protocol_version = "HTTP/1.1"
+
     def answer(self, status, body=None, kind="application/json"):
         data = body if isinstance(body, bytes) else json.dumps(body if body is not None else {}, ensure_ascii=False).encode()
         self.send_response(status)

@@ -19,6 +19,7 @@ public sealed class AccountTests(AccountFixture api)
         vm.EmailCodeInput = await api.CodeAfter(email, () => vm.RequestEmailCodeCommand.ExecuteAsync(null));
         Assert.True(vm.EmailCodeSent);
         await vm.VerifyEmailCodeCommand.ExecuteAsync(null);
+        Assert.True(vm.EmailError is null, vm.EmailError);
         return vm;
     }
 
