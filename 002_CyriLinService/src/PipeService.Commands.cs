@@ -61,7 +61,7 @@ public sealed partial class PipeService
         string? config = null;
         PersonalServer? server = null;
         string[]? configs = null;
-        var channel = Text(root, "channel");
+        var channel = PolicyInputReader.Text(root, "channel");
         var corporate = root.TryGetProperty("corporate", out var corp) && corp.ValueKind == JsonValueKind.True;
         try
         {
@@ -71,7 +71,7 @@ public sealed partial class PipeService
             switch (channel)
             {
                 case "main":
-                    config = Text(root, "config") ?? throw new ArgumentException("Нет конфигурации");
+                    config = PolicyInputReader.Text(root, "config") ?? throw new ArgumentException("Нет конфигурации");
                     break;
                 case "personal":
                     if (corporate)
@@ -109,7 +109,7 @@ public sealed partial class PipeService
             {
                 case "main":
                     _personalOwnerSid = null;
-                    await _engine.StartMainAsync(config!, Text(root, "protusKey"), policy, direct, cancel).ConfigureAwait(false);
+                    await _engine.StartMainAsync(config!, PolicyInputReader.Text(root, "protusKey"), policy, direct, cancel).ConfigureAwait(false);
                     break;
                 case "personal":
                     _personalOwnerSid = identity.Sid;
@@ -123,7 +123,4 @@ public sealed partial class PipeService
         }
         finally { _commands.Release(); }
     }
-
-    private static string? Text(JsonElement root, string name) =>
-        root.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString() : null;
 }

@@ -51,7 +51,7 @@ public static class PolicyInputReader
     /// <summary>
     /// Missing or non-string values become null, which HasDns treats as absent.
     /// </summary>
-    private static string? Text(JsonElement o, string name) =>
+    internal static string? Text(JsonElement o, string name) =>
         o.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
 
     /// <summary>
