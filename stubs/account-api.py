@@ -1,21 +1,22 @@
 #!/usr/bin/env python3
 # Stand-in for the LANDETRO account server and its Telegram bot, not the service itself: it
-# answers AuthApi's requests from the accounts in accounts.json beside it (a new address or
-# Telegram name becomes a new account without a subscription), prints e-mail codes on its console
+# answers AuthApi's requests from the accounts of the file given with --accounts, and knows none
+# without it (a new address or Telegram name becomes a new account without a subscription), prints e-mail codes on its console
 # in place of the mail, confirms Telegram sign-ins at /bot/NAME?start=TOKEN in place of the bot,
 # revokes an account's sessions at POST /admin/revoke?account=NAME, and serves an update
 # manifest with its archive under /update/. State lives in memory only.
-#   python3 stubs/account-api.py [--port 8780]    (LANDETRO_STUB_CODE_SECONDS: code lifetime)
+#   python3 stubs/account-api.py [--port 8780] [--accounts FILE]    (LANDETRO_STUB_CODE_SECONDS: code lifetime)
 import hashlib, io, json, os, re, secrets, sys, threading, time, zipfile
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import parse_qs, urlparse
 
-HERE = os.path.dirname(os.path.realpath(__file__))
 CODE_SECONDS = float(os.environ.get("LANDETRO_STUB_CODE_SECONDS", "600"))
 EMAIL = re.compile(r"^[^@\s]+@[^@\s]+\.[^@\s]+$")
 lock = threading.Lock()
-with open(os.path.join(HERE, "accounts.json"), encoding="utf-8") as f:
-    accounts = json.load(f)["accounts"]
+accounts = []
+if "--accounts" in sys.argv:
+    with open(sys.argv[sys.argv.index("--accounts") + 1], encoding="utf-8") as f:
+        accounts = json.load(f)["accounts"]
 codes, logins, sessions = {}, {}, {}
 
 def archive():

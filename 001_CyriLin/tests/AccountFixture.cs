@@ -5,7 +5,7 @@ using System.Text.RegularExpressions;
 
 namespace CyriLin.Tests;
 
-/// <summary>The account API stand-in of stubs/, started as README says, on a free local port.</summary>
+/// <summary>The account API stand-in of stubs/, started as README says with the tests' own accounts, on a free local port.</summary>
 public sealed class AccountFixture : IDisposable
 {
     private readonly Process _server;
@@ -21,7 +21,7 @@ public sealed class AccountFixture : IDisposable
             probe.Start();
             Url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
         }
-        var start = new ProcessStartInfo("python3", $"stubs/account-api.py --port {new Uri(Url).Port}")
+        var start = new ProcessStartInfo("python3", $"stubs/account-api.py --port {new Uri(Url).Port} --accounts 001_CyriLin/tests/accounts.json")
         {
             WorkingDirectory = root.FullName,
             RedirectStandardOutput = true,

@@ -81,7 +81,10 @@ public sealed class AccountTests(AccountFixture api)
     public async Task RefreshFillsTheProfileAndTheNetworkNodes()
     {
         api.Use();
-        var vm = await SignedInByEmailAsync("anna@example.com");
+        await SignedInByEmailAsync("anna@example.com");
+        // A restart restores the saved session, and the server still takes it.
+        var vm = new MainViewModel();
+        Assert.Equal(AuthStage.LoggedIn, vm.AuthStage);
         await vm.RefreshSubscriptionInteractivelyCommand.ExecuteAsync(null);
         Assert.Equal("Статус обновлён", vm.Toast);
         Assert.Equal("● Активна", vm.SubscriptionStatusText);
@@ -106,17 +109,31 @@ public sealed class AccountTests(AccountFixture api)
     }
 
     [AvaloniaFact]
-    public async Task RestartRestoresTheSessionUntilSignOut()
+    public async Task WorkWindowWarnsThenStopsTheConnectionAndRefusesAConnect()
     {
         api.Use();
-        var vm = await SignedInByEmailAsync("anna@example.com");
-        var restarted = new MainViewModel();
-        Assert.Equal(AuthStage.LoggedIn, restarted.AuthStage);
-        Assert.Equal("anna", restarted.TelegramUsername);
-        Assert.True(await restarted.RefreshSubscriptionAsync());
+        // The server's window for this account closed long ago.
+        var vm = await SignedInByEmailAsync("shift@company.example");
+        var closed = vm.Corporate!;
+        // Then the server can't be reached: the window below is the one the client knows.
+        Environment.SetEnvironmentVariable("LANDETRO_API_URL", "http://127.0.0.1:9/");
+        vm.Corporate = closed with { SessionUntil = DateTimeOffset.Now.AddMinutes(5) };
+        await Harness.Until(() => vm.SessionWarning is not null);
+        Assert.Equal("Соединение будет разорвано через 5 мин — заканчивается рабочее окно", vm.SessionWarning);
+        vm.ToggleConnectionCommand.Execute(null);
+        await Harness.Until(() => vm.ConnState == ConnState.Connected);
+        await Task.Delay(3200);
 
-        restarted.SignOutCommand.Execute(null);
-        Assert.Equal(AuthStage.Idle, new MainViewModel().AuthStage);
+        vm.Corporate = closed with { SessionUntil = DateTimeOffset.Now.AddSeconds(-1) };
+        await Harness.Until(() => vm.ConnState == ConnState.Disconnected);
+        Assert.Equal("Доступ на сегодня закончен — заканчивается рабочее окно", vm.SessionWarning);
+
+        Environment.SetEnvironmentVariable("LANDETRO_API_URL", api.Url);
+        vm.ToggleConnectionCommand.Execute(null);
+        await Harness.Until(() => vm.ConnectionError is not null);
+        Assert.Equal(vm.CorporateBlockText, vm.ConnectionError);
+        Assert.StartsWith("Рабочее окно компании закрылось ", vm.ConnectionError);
+        Assert.Equal(ConnState.Disconnected, vm.ConnState);
     }
 
     [AvaloniaFact]

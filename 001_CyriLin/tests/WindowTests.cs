@@ -76,7 +76,20 @@ public sealed class WindowTests
 
         Click(window, "ModeMainButton");
         Assert.Equal(ConnectMode.Main, vm.ConnectMode);
+        Assert.Equal(ConnState.Connecting, vm.ConnState);
         Assert.Contains("landetroPrimary", Find<Button>(window, "ModeMainButton").Classes);
+        await Harness.Until(() => vm.ConnState == ConnState.Connected);
+        // Protus needs a key that this account does not have.
+        Click(window, "ModeProtusButton");
+        Assert.Equal(ConnectMode.Main, vm.ConnectMode);
+        Assert.Equal("Protus не подключён к этому аккаунту", vm.Toast);
+
+        // A switch counts as under way for three seconds after its start.
+        await Task.Delay(3200);
+        Click(window, "ConnectButton");
+        await Harness.Until(() => vm.ConnState == ConnState.Disconnected);
+        Assert.Null(vm.ConnectionError);
+        Assert.Single(vm.History);
 
         foreach (var (button, page) in new[] { ("OpenProfileButton", "ProfilePage"), ("OpenNetworkButton", "NetworkPage"),
                      ("OpenDirectRouteButton", "DirectRoutePage"), ("OpenPersonalServersButton", "PersonalServersPage") })
@@ -100,12 +113,18 @@ public sealed class WindowTests
         Assert.Equal("@tester", Find<TextBlock>(window, "AccountTitleText").Text);
         Find<CheckBox>(window, "AutoReconnectBox").IsChecked = false;
         Find<RadioButton>(window, "AppearanceDarkButton").IsChecked = true;
-        Assert.False(Session.AutoReconnectEnabled);
-        Assert.Equal("dark", Session.Appearance);
+        vm.SelectModeCommand.Execute("main");
+        var restarted = new MainViewModel();
+        Assert.False(restarted.AutoReconnectEnabled);
+        Assert.Equal(AppAppearance.Dark, restarted.Appearance);
+        Assert.Equal(ConnectMode.Main, restarted.ConnectMode);
+        Assert.Equal(AuthStage.LoggedIn, restarted.AuthStage);
 
         Click(window, "SignOutButton");
         Assert.True(Find<StackPanel>(window, "AuthPage").IsVisible);
         Assert.Equal(AuthStage.Idle, vm.AuthStage);
+        Assert.Null(Session.Load());
+        Assert.Equal(AuthStage.Idle, new MainViewModel().AuthStage);
     }
 
     [AvaloniaFact]
@@ -137,11 +156,18 @@ public sealed class WindowTests
         Harness.SignedIn();
         var (window, vm) = Open();
         Click(window, "OpenDirectRouteButton");
+        Type(window, "DirectRouteBox", "not a route");
+        Click(window, "AddDirectRouteButton");
+        Assert.Equal("Проверьте адрес и лимит: не более 100 маршрутов", Find<TextBlock>(window, "DirectRouteMessageText").Text);
         Type(window, "DirectRouteBox", "10.1.0.0/16");
         Click(window, "AddDirectRouteButton");
-        Assert.Single(Find<ItemsControl>(window, "DirectRouteList").Items);
+        Type(window, "DirectRouteBox", "Example.com");
+        Find<CheckBox>(window, "DirectRouteSubdomainsBox").IsChecked = true;
+        Click(window, "AddDirectRouteButton");
+        Assert.Equal(2, Find<ItemsControl>(window, "DirectRouteList").Items.Count);
         Click(window, "SaveDirectRoutesButton");
-        Assert.Equal(["10.1.0.0/16"], DirectRouteStore.Load());
+        Assert.Equal(["10.1.0.0/16", "*.example.com"], DirectRouteStore.Load());
+        Assert.False(vm.DirectRouteDirty);
         Assert.Equal("Сохранено. Изменения применятся при следующем подключении.", Find<TextBlock>(window, "DirectRouteMessageText").Text);
     }
 
@@ -158,6 +184,13 @@ public sealed class WindowTests
         Click(window, "AddPersonalButton");
         Assert.Single(Find<ItemsControl>(window, "PersonalConnectionsList").Items);
         Assert.Equal("Дом", PersonalServerStore.Load().Profiles[0].Name);
+
+        // Another window of the client saves in between: this one's revision is stale.
+        var stored = PersonalServerStore.Load();
+        PersonalServerStore.Save([stored.Profiles[0] with { Name = "Дача" }], stored.Revision);
+        vm.UpdatePersonal(vm.PersonalProfiles[0], include: true);
+        Assert.Equal("Не удалось сохранить изменения", vm.PersonalMessage);
+        Assert.Equal("Дача", PersonalServerStore.Load().Profiles[0].Name);
 
         // Asking is off: the saved key connects at once, with no dialog in between.
         vm.CurrentPage = AppPage.Connect;

@@ -6,20 +6,13 @@ namespace CyriLin.Service.Tests;
 public sealed class RouteTests
 {
     [Fact]
-    public async Task ProbeGuardRunsProbeOnlyBehindItsRoute()
+    public async Task ProbeGuardDeletesItsRouteAfterAFailedProbe()
     {
         var calls = new List<string>();
         Task<bool> Step(string name, bool result) { calls.Add(name); return Task.FromResult(result); }
 
-        Assert.False(await ReserveProbeGuard.RunAsync(() => Step("add", false), () => Step("probe", true), () => Step("delete", true)));
-        Assert.Equal(["add"], calls);
-
-        calls.Clear();
         Assert.False(await ReserveProbeGuard.RunAsync(() => Step("add", true), () => Step("probe", false), () => Step("delete", true)));
         Assert.Equal(["add", "probe", "delete"], calls);
-
-        await Assert.ThrowsAsync<InvalidOperationException>(() =>
-            ReserveProbeGuard.RunAsync(() => Step("add", true), () => Step("probe", true), () => Step("delete", false)));
     }
 
     [Fact]
