@@ -4,6 +4,10 @@ using Avalonia.Headless.XUnit;
 using CyriLin.Models;
 using CyriLin.Services;
 using CyriLin.ViewModels;
+using CyriLin.Views;
+using Avalonia.Controls;
+using Avalonia.LogicalTree;
+using Avalonia.Threading;
 
 namespace CyriLin.Tests;
 
@@ -134,6 +138,21 @@ public sealed class AccountTests(AccountFixture api)
         Assert.Equal(vm.CorporateBlockText, vm.ConnectionError);
         Assert.StartsWith("Рабочее окно компании закрылось ", vm.ConnectionError);
         Assert.Equal(ConnState.Disconnected, vm.ConnState);
+    }
+
+    [AvaloniaFact]
+    public async Task StoredPolicyNoticeGoesWhenTheServerAnswers()
+    {
+        api.Use();
+        await SignedInByEmailAsync("staff@company.example");
+        // A restart shows the stored copy of the company's rules until its refresh comes back.
+        var window = new MainWindow { DataContext = new MainViewModel() };
+        window.Show();
+        var notice = window.GetLogicalDescendants().OfType<TextBlock>().Single(text => text.Text?.StartsWith("Правила компании от сегодня") == true);
+        Assert.True(notice.IsVisible);
+        await Harness.Until(() => !((MainViewModel)window.DataContext).CorporateFromStorage);
+        Dispatcher.UIThread.RunJobs();
+        Assert.False(notice.IsVisible);
     }
 
     [AvaloniaFact]

@@ -8,6 +8,7 @@ using CyriLin.Services;
 using CyriLin.ViewModels;
 using CyriLin.Views;
 using Avalonia.LogicalTree;
+using Avalonia.VisualTree;
 
 namespace CyriLin.Tests;
 
@@ -103,7 +104,7 @@ public sealed class WindowTests
     }
 
     [AvaloniaFact]
-    public void ProfilePageSavesASettingAndSignsOut()
+    public async Task ProfilePageShowsItsToastSavesASettingAndSignsOut()
     {
         Harness.FreshProfile();
         Harness.SignedIn();
@@ -111,6 +112,10 @@ public sealed class WindowTests
         vm.CurrentPage = AppPage.Profile;
         Dispatcher.UIThread.RunJobs();
         Assert.Equal("@tester", Find<TextBlock>(window, "AccountTitleText").Text);
+        Press(Labelled(window, "Обновить статус"));
+        await Harness.Until(() => vm.Toast is not null);
+        Assert.Equal("Не получилось обновить статус", Find<TextBlock>(window, "ToastText").Text);
+        Assert.True(Find<TextBlock>(window, "ToastText").IsEffectivelyVisible);
         Find<CheckBox>(window, "AutoReconnectBox").IsChecked = false;
         Find<RadioButton>(window, "AppearanceDarkButton").IsChecked = true;
         vm.SelectModeCommand.Execute("main");
@@ -194,6 +199,11 @@ public sealed class WindowTests
 
         // Asking is off: the saved key connects at once, with no dialog in between.
         vm.CurrentPage = AppPage.Connect;
+        var keys = Find<ComboBox>(window, "ProfileTemplateComboBox");
+        keys.IsDropDownOpen = true;
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal("Дом", keys.ContainerFromIndex(0)!.GetVisualDescendants().OfType<TextBlock>().Single().Text);
+        keys.IsDropDownOpen = false;
         var ask = Find<CheckBox>(window, "AskDirectCheckBox");
         ask.IsChecked = false;
         ask.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
@@ -228,6 +238,20 @@ public sealed class WindowTests
         Dispatcher.UIThread.RunJobs();
         Assert.Equal(ConnectMode.Main, vm.ConnectMode);
         Assert.False(Find<Border>(window, "EmergencyPanel").IsVisible);
+    }
+
+    [AvaloniaFact]
+    public async Task DpiOverlayGoesWhenAConnectSucceeds()
+    {
+        Harness.FreshProfile();
+        Harness.SignedIn();
+        var (window, vm) = Open();
+        vm.AutoExhausted = true;
+        Dispatcher.UIThread.RunJobs();
+        Assert.True(Find<Border>(window, "DpiExhaustedOverlay").IsVisible);
+        Click(window, "ConnectButton");
+        await Harness.Until(() => vm.ConnState == ConnState.Connected);
+        Assert.False(Find<Border>(window, "DpiExhaustedOverlay").IsVisible);
     }
 
     [AvaloniaFact]

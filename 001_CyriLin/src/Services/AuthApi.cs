@@ -5,6 +5,7 @@ using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Text.Json;
 using CyriLin.Models;
+using static CyriLin.Models.CorporateAccess;
 
 namespace CyriLin.Services;
 
@@ -165,9 +166,7 @@ public static class AuthApi
             using var document = JsonDocument.Parse(json);
             var root = document.RootElement;
             var user = root.GetProperty("user");
-            var subscription = root.TryGetProperty("subscription", out var s) && s.ValueKind == JsonValueKind.Object ? s : default;
-            string? Text(JsonElement o, string name) =>
-                o.ValueKind == JsonValueKind.Object && o.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
+            var subscription = root.TryGetProperty("subscription", out var s) && s.ValueKind == JsonValueKind.Object ? s : JsonSerializer.SerializeToElement(new { });
             long? Number(JsonElement o, string name) =>
                 o.ValueKind == JsonValueKind.Object && o.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.Number ? v.GetInt64() : null;
             string? Raw(string name) =>

@@ -216,6 +216,7 @@ public partial class MainViewModel : ViewModelBase
                 _reconnectAttempt = 0;
                 if (Target.Kind != TargetKind.Protus) _autoFellBackToProtus = false;
                 _autoTriedBoth = false;
+                AutoExhausted = false;
                 // Only the first Connected starts the clock, so repeated Connected statuses do not
                 // reset the elapsed time.
                 if (ConnState != ConnState.Connected)

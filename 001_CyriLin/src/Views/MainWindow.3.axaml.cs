@@ -119,11 +119,10 @@ public partial class MainWindow : Window
 
     private async void OnProfileTemplateChanged(object? sender, SelectionChangedEventArgs e)
     {
-        if (sender is not ComboBox { SelectedItem: PersonalProfile profile } box || _watched is not { } vm) return;
+        if (sender is not ComboBox { SelectedItem: PersonalProfile profile } box) return;
         // Cleared so that the same key can be chosen again.
         box.SelectedItem = null;
-        if (await Confirm("Подключить сервер?", "Текущее соединение будет переключено на выбранный личный сервер."))
-            vm.ConnectPersonal(profile);
+        OnConnectPersonal(new Button { DataContext = profile }, e);
     }
 
     private void OnAutoConnectCheckedChanged(object? sender, RoutedEventArgs e) =>
