@@ -126,7 +126,6 @@ public sealed class AccountTests(AccountFixture api)
         Assert.Equal("Соединение будет разорвано через 5 мин — заканчивается рабочее окно", vm.SessionWarning);
         vm.ToggleConnectionCommand.Execute(null);
         await Harness.Until(() => vm.ConnState == ConnState.Connected);
-        await Task.Delay(3200);
 
         vm.Corporate = closed with { SessionUntil = DateTimeOffset.Now.AddSeconds(-1) };
         await Harness.Until(() => vm.ConnState == ConnState.Disconnected);

@@ -32,8 +32,8 @@ public static class Harness
         return folder;
     }
 
-    public static void SignedIn(string? reserveConfigs = null, string? corporateJson = null) =>
-        Assert.True(Session.Save("tester", "", null, reserveConfigs, Configs, null, "session-token", corporateJson));
+    public static void SignedIn(string? reserveConfigs = null, string? corporateJson = null, string? protusKey = null) =>
+        Assert.True(Session.Save("tester", "", null, reserveConfigs, Configs, protusKey, "session-token", corporateJson));
 
     /// <summary>Runs the dispatcher until the condition holds.</summary>
     public static async Task Until(Func<bool> condition, double seconds = 15)

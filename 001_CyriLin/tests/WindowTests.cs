@@ -85,8 +85,6 @@ public sealed class WindowTests
         Assert.Equal(ConnectMode.Main, vm.ConnectMode);
         Assert.Equal("Protus не подключён к этому аккаунту", vm.Toast);
 
-        // A switch counts as under way for three seconds after its start.
-        await Task.Delay(3200);
         Click(window, "ConnectButton");
         await Harness.Until(() => vm.ConnState == ConnState.Disconnected);
         Assert.Null(vm.ConnectionError);
@@ -266,8 +264,6 @@ public sealed class WindowTests
         vm.ToggleConnectionCommand.Execute(null);
         await Harness.Until(() => vm.ConnState == ConnState.Connected);
         Assert.False(Find<Border>(window, "HistoryPanel").IsVisible);
-        // A switch counts as under way for three seconds after its start.
-        await Task.Delay(3200);
 
         await tunnel.StopAsync();
         await Harness.Until(() => vm.ConnState == ConnState.Disconnected);

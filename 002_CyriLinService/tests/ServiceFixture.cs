@@ -5,13 +5,23 @@ namespace CyriLin.Service.Tests;
 
 /// <summary>
 /// The service as README starts it: its own process, the engines taken from stubs/ and its data
-/// in a temporary folder.
+/// in a temporary folder. The client's tests start it too; one at a time holds the pipe's name.
 /// </summary>
 public sealed class ServiceFixture : IDisposable
 {
     public static readonly string Root = FindRoot();
     public readonly string DataDirectory = Directory.CreateTempSubdirectory("cyrilin-service-").FullName;
     private readonly Process _service;
+    private readonly FileStream _pipeName = Hold(Path.Combine(Path.GetTempPath(), "cyrilin-service-tests.lock"));
+
+    private static FileStream Hold(string path)
+    {
+        for (var deadline = DateTime.UtcNow.AddMinutes(15); ; Thread.Sleep(500))
+        {
+            try { return new FileStream(path, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None); }
+            catch (IOException) when (DateTime.UtcNow < deadline) { }
+        }
+    }
 
     public ServiceFixture()
     {
@@ -52,6 +62,7 @@ public sealed class ServiceFixture : IDisposable
         _service.Kill(entireProcessTree: true);
         _service.WaitForExit();
         Directory.Delete(DataDirectory, recursive: true);
+        _pipeName.Dispose();
     }
 
     private static string FindRoot()

@@ -5,7 +5,7 @@ internal static class AppData
 {
     public static string File(string name)
     {
-        var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "CyriLin");
+        var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "CyriLin");
         Directory.CreateDirectory(folder);
         return Path.Combine(folder, name);
     }

@@ -227,6 +227,10 @@ public partial class MainViewModel : ViewModelBase
                 break;
             case VpnStatus.Connecting:
                 if (!_explicitConnection) _adoptedUnknown = true;
+                // The service sends Connecting first for a start or a switch: from here on the
+                // switch is under way, and a Disconnected is its outcome or a later drop.
+                _switchingChannels = false;
+                _expectedDisconnect = false;
                 if (_pendingDirectRoutes is not null)
                 {
                     _routeSawConnecting = true;
@@ -237,8 +241,8 @@ public partial class MainViewModel : ViewModelBase
                 ConnState = ConnState.Connecting;
                 break;
             case VpnStatus.Disconnected:
-                // A Disconnected during a channel switch is part of the switch. The UI stays in
-                // Connecting, and no fallback or reconnect is triggered.
+                // A Disconnected during a channel switch, before its Connecting, is part of the
+                // switch. The UI stays in Connecting, and no fallback or reconnect is triggered.
                 if (_switchingChannels)
                 {
                     _expectedDisconnect = false;
@@ -261,10 +265,11 @@ public partial class MainViewModel : ViewModelBase
                 // Only a drop from an active state that was not requested counts as unexpected.
                 var unexpected = wasActive && !_expectedDisconnect;
                 _expectedDisconnect = false;
-                // Auto mode tries the other channel once. Balancer falls back to Protus when a
-                // Protus key exists, and Protus falls back to Balancer. _autoTriedBoth blocks a
-                // second switch until a connect succeeds or a mode is selected again.
-                if (!_adoptedUnknown && ConnectMode == ConnectMode.Auto
+                // After an unexpected drop or a failed start, Auto mode tries the other channel
+                // once. Balancer falls back to Protus when a Protus key exists, and Protus falls
+                // back to Balancer. _autoTriedBoth blocks a second switch until a connect succeeds
+                // or a mode is selected again.
+                if (unexpected && !_adoptedUnknown && ConnectMode == ConnectMode.Auto
                     && Target.Kind is TargetKind.Balancer or TargetKind.Protus
                     && ConnectionError is not null && !_autoTriedBoth)
                 {
@@ -337,6 +342,8 @@ public partial class MainViewModel : ViewModelBase
                 Dispatcher.UIThread.Post(() => Connect());
                 if (await WaitForConnectionResultAsync(cancel)) break;
             }
+            // A loop that has ended leaves room for the next drop's.
+            Dispatcher.UIThread.Post(() => { if (_reconnect?.Token == cancel) _reconnect = null; });
         }, cancel);
     }
 

@@ -150,8 +150,8 @@ public partial class MainViewModel : ViewModelBase
             await Dispatcher.UIThread.InvokeAsync(handleStartFailure);
         }
 
-        // _switchingChannels stays true for 3 seconds after the start finishes or fails.
-        // _expectedDisconnect is not cleared here.
+        // Both flags end when the tunnel reports Connecting (ApplyVpnStatus); _switchingChannels
+        // ends 3 seconds after the start at the latest.
         await Task.Delay(TimeSpan.FromSeconds(3)).ConfigureAwait(false);
         _switchingChannels = false;
     }

@@ -5,12 +5,12 @@ namespace CyriLin.ViewModels;
 public static class TunnelFactory
 {
     /// <summary>
-    /// Non-Windows platforms always get MockTunnelController. Only Windows gets
-    /// TunnelServiceClient.
+    /// Windows gets TunnelServiceClient. Other platforms get MockTunnelController, unless
+    /// LANDETRO_TUNNEL_SERVICE=1 asks for the service there too.
     /// </summary>
     public static ITunnelController Create()
     {
-        if (!OperatingSystem.IsWindows())
+        if (!OperatingSystem.IsWindows() && Environment.GetEnvironmentVariable("LANDETRO_TUNNEL_SERVICE") != "1")
         {
             return new MockTunnelController();
         }
