@@ -18,13 +18,27 @@ public sealed class ServiceStateTests
     {
         Harness.FreshProfile();
         Harness.SignedIn(reserve, protusKey: protusKey);
-        var tunnel = new TunnelServiceClient();
-        await tunnel.AdoptExistingSessionAsync();
+        var tunnel = await PipeAsync();
         var vm = new MainViewModel(tunnel);
         // The status the model asks the service for at its start comes back before the test acts.
         await Task.Delay(500);
         Dispatcher.UIThread.RunJobs();
         return (vm, tunnel);
+    }
+
+    /// <summary>A client on the pipe; off Windows a new connection may be reset, and it dials again.</summary>
+    private static async Task<TunnelServiceClient> PipeAsync()
+    {
+        var tunnel = new TunnelServiceClient();
+        for (var attempt = 1; ; attempt++)
+        {
+            try
+            {
+                await tunnel.AdoptExistingSessionAsync();
+                return tunnel;
+            }
+            catch (IOException) when (attempt < 5) { }
+        }
     }
 
     /// <summary>Signs out, which stops the tunnel and leaves this model nothing to start later.</summary>
@@ -54,8 +68,7 @@ public sealed class ServiceStateTests
         await Harness.Until(() => vm.ConnState == ConnState.Connected, 40);
 
         // Stopped by another client of the service, twice: each drop brings the connection back.
-        var other = new TunnelServiceClient();
-        await other.AdoptExistingSessionAsync();
+        var other = await PipeAsync();
         for (var drop = 1; drop <= 2; drop++)
         {
             await other.StopAsync();
