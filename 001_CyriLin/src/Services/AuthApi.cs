@@ -168,7 +168,7 @@ public static class AuthApi
             var user = root.GetProperty("user");
             var subscription = root.TryGetProperty("subscription", out var s) && s.ValueKind == JsonValueKind.Object ? s : JsonSerializer.SerializeToElement(new { });
             long? Number(JsonElement o, string name) =>
-                o.ValueKind == JsonValueKind.Object && o.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.Number ? v.GetInt64() : null;
+                o.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.Number ? v.GetInt64() : null;
             string? Raw(string name) =>
                 root.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.Array ? v.GetRawText() : null;
             return new AuthResult.Ok(
@@ -180,7 +180,7 @@ public static class AuthApi
                 Raw("configs"),
                 sessionToken,
                 new SubscriptionInfo(
-                    subscription.ValueKind == JsonValueKind.Object && subscription.TryGetProperty("active", out var a)
+                    subscription.TryGetProperty("active", out var a)
                         && a.ValueKind is JsonValueKind.True or JsonValueKind.False ? a.GetBoolean() : null,
                     Text(subscription, "expires_at") is { } expires ? DateTime.Parse(expires, null, System.Globalization.DateTimeStyles.RoundtripKind) : null,
                     Number(subscription, "traffic_used"),

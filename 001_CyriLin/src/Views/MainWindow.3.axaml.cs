@@ -117,7 +117,7 @@ public partial class MainWindow : Window
 
     private void OnConnectClick(object? sender, RoutedEventArgs e) => _watched?.ToggleConnectionCommand.Execute(null);
 
-    private async void OnProfileTemplateChanged(object? sender, SelectionChangedEventArgs e)
+    private void OnProfileTemplateChanged(object? sender, SelectionChangedEventArgs e)
     {
         if (sender is not ComboBox { SelectedItem: PersonalProfile profile } box) return;
         // Cleared so that the same key can be chosen again.
