@@ -80,6 +80,27 @@ public sealed class ServiceStateTests
     }
 
     [AvaloniaFact]
+    public async Task AConnectByHandWhileTheReconnectWaitsIsNotStartedAgain()
+    {
+        var (vm, tunnel) = await OpenAsync();
+        vm.ToggleConnectionCommand.Execute(null);
+        await Harness.Until(() => vm.ConnState == ConnState.Connected, 40);
+
+        await (await PipeAsync()).StopAsync();
+        await Harness.Until(() => vm.ConnState == ConnState.Disconnected, 40);
+        var dropped = DateTime.UtcNow;
+        vm.ToggleConnectionCommand.Execute(null);
+        await Harness.Until(() => vm.ConnState == ConnState.Connected, 4);
+        var restarted = false;
+        tunnel.StatusChanged += status => restarted |= status != VpnStatus.Connected;
+        // The reconnect loop's 5 s run out with the connection up.
+        await Harness.Until(() => DateTime.UtcNow > dropped.AddSeconds(7), 10);
+        Assert.False(restarted);
+        Assert.Equal(ConnState.Connected, vm.ConnState);
+        await CloseAsync(vm, tunnel);
+    }
+
+    [AvaloniaFact]
     public async Task DisconnectInAutoWithAnErrorOnScreenStops()
     {
         var (vm, tunnel) = await OpenAsync(protusKey: "protus-key");

@@ -265,6 +265,9 @@ public partial class MainViewModel : ViewModelBase
                 // Only a drop from an active state that was not requested counts as unexpected.
                 var unexpected = wasActive && !_expectedDisconnect;
                 _expectedDisconnect = false;
+                // Reconnects only after unexpected drops of connections this client started
+                // itself. A fallback below that fails before the service answers is retried too.
+                if (unexpected && AutoReconnectEnabled && !_adoptedUnknown) ScheduleReconnect();
                 // After an unexpected drop or a failed start, Auto mode tries the other channel
                 // once. Balancer falls back to Protus when a Protus key exists, and Protus falls
                 // back to Balancer. _autoTriedBoth blocks a second switch until a connect succeeds
@@ -292,9 +295,6 @@ public partial class MainViewModel : ViewModelBase
                 }
                 AutoExhausted = !_adoptedUnknown && ConnectMode == ConnectMode.Auto && _autoTriedBoth
                     && ConnectionError is not null;
-                // Reconnects only after unexpected drops of connections this client started
-                // itself.
-                if (unexpected && AutoReconnectEnabled && !_adoptedUnknown) ScheduleReconnect();
                 break;
         }
     }
@@ -321,8 +321,8 @@ public partial class MainViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// Only one reconnect loop exists at a time, and a call while one is pending does nothing. The
-    /// loop keeps trying while disconnected or adopted. It stops once a connect succeeds or
+    /// Only one reconnect loop exists at a time, and a call while one is pending does nothing. Each
+    /// try connects only while disconnected or adopted. The loop stops once a connection is up or
     /// CancelReconnect runs.
     /// </summary>
     private void ScheduleReconnect()
@@ -332,14 +332,17 @@ public partial class MainViewModel : ViewModelBase
         var cancel = _reconnect.Token;
         _ = Task.Run(async () =>
         {
-            while (!cancel.IsCancellationRequested
-                && (ConnState == ConnState.Disconnected || _adoptedUnknown))
+            while (!cancel.IsCancellationRequested)
             {
                 try { await Task.Delay(TimeSpan.FromSeconds(ReconnectDelay()), cancel); }
                 catch (TaskCanceledException) { break; }
                 if (cancel.IsCancellationRequested) break;
-                // Connect changes UI state, so it is posted to the UI thread.
-                Dispatcher.UIThread.Post(() => Connect());
+                // Connect changes UI state, so it runs on the UI thread and has started before the
+                // result is polled. A connection made during the delay is left alone.
+                await Dispatcher.UIThread.InvokeAsync(() =>
+                {
+                    if (ConnState == ConnState.Disconnected || _adoptedUnknown) Connect();
+                });
                 if (await WaitForConnectionResultAsync(cancel)) break;
             }
             // A loop that has ended leaves room for the next drop's.
