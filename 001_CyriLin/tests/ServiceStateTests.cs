@@ -101,6 +101,26 @@ public sealed class ServiceStateTests
     }
 
     [AvaloniaFact]
+    public async Task TurningReconnectOffWhileItsLoopWaitsStartsNoTry()
+    {
+        var (vm, tunnel) = await OpenAsync();
+        vm.ToggleConnectionCommand.Execute(null);
+        await Harness.Until(() => vm.ConnState == ConnState.Connected, 40);
+
+        await (await PipeAsync()).StopAsync();
+        await Harness.Until(() => vm.ConnState == ConnState.Disconnected, 40);
+        var dropped = DateTime.UtcNow;
+        vm.AutoReconnectEnabled = false;
+        var started = false;
+        tunnel.StatusChanged += status => started |= status != VpnStatus.Disconnected;
+        // The loop's 5 s run out with the setting off.
+        await Harness.Until(() => DateTime.UtcNow > dropped.AddSeconds(8), 10);
+        Assert.False(started);
+        Assert.Equal(ConnState.Disconnected, vm.ConnState);
+        await CloseAsync(vm, tunnel);
+    }
+
+    [AvaloniaFact]
     public async Task DisconnectInAutoWithAnErrorOnScreenStops()
     {
         var (vm, tunnel) = await OpenAsync(protusKey: "protus-key");

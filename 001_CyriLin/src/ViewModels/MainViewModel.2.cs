@@ -167,6 +167,7 @@ namespace CyriLin.ViewModels
             set
             {
                 Session.AutoReconnectEnabled = value;
+                if (!value) CancelReconnect();
                 OnPropertyChanged();
             }
         }
