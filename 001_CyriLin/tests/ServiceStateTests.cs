@@ -107,7 +107,8 @@ public sealed class ServiceStateTests
         vm.ToggleConnectionCommand.Execute(null);
         await Harness.Until(() => vm.ConnState == ConnState.Connected, 40);
 
-        await (await PipeAsync()).StopAsync();
+        // A stop the model did not ask for; the service allows eight connections, and clients stay.
+        await tunnel.StopAsync();
         await Harness.Until(() => vm.ConnState == ConnState.Disconnected, 40);
         var dropped = DateTime.UtcNow;
         vm.AutoReconnectEnabled = false;

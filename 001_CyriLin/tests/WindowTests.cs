@@ -75,11 +75,13 @@ public sealed class WindowTests
         Assert.Equal("ОТКЛЮЧИТЬ", Find<Button>(window, "ConnectButton").Content);
         Assert.Equal("ПОДКЛЮЧЕНО", Find<TextBlock>(window, "StateText").Text);
 
+        // The switch may run through to Connected within the click's own jobs.
+        var states = new List<ConnState>();
+        vm.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(vm.ConnState)) states.Add(vm.ConnState); };
         Click(window, "ModeMainButton");
         Assert.Equal(ConnectMode.Main, vm.ConnectMode);
-        Assert.Equal(ConnState.Connecting, vm.ConnState);
         Assert.Contains("landetroPrimary", Find<Button>(window, "ModeMainButton").Classes);
-        await Harness.Until(() => vm.ConnState == ConnState.Connected);
+        await Harness.Until(() => states.Contains(ConnState.Connecting) && vm.ConnState == ConnState.Connected);
         // Protus needs a key that this account does not have.
         Click(window, "ModeProtusButton");
         Assert.Equal(ConnectMode.Main, vm.ConnectMode);

@@ -5,14 +5,15 @@ namespace CyriLin.Service.Tests;
 
 /// <summary>
 /// The service as README starts it: its own process, the engines taken from stubs/ and its data
-/// in a temporary folder. The client's tests start it too; one at a time holds the pipe's name.
+/// in a temporary folder. The client's tests start it too; one test process at a time holds the
+/// pipe's name, until it exits, since its clients dial every service that comes up while it runs.
 /// </summary>
 public sealed class ServiceFixture : IDisposable
 {
     public static readonly string Root = FindRoot();
+    private static readonly FileStream PipeName = Hold(Path.Combine(Path.GetTempPath(), "cyrilin-service-tests.lock"));
     public readonly string DataDirectory = Directory.CreateTempSubdirectory("cyrilin-service-").FullName;
     private readonly Process _service;
-    private readonly FileStream _pipeName = Hold(Path.Combine(Path.GetTempPath(), "cyrilin-service-tests.lock"));
 
     private static FileStream Hold(string path)
     {
@@ -62,7 +63,6 @@ public sealed class ServiceFixture : IDisposable
         _service.Kill(entireProcessTree: true);
         _service.WaitForExit();
         Directory.Delete(DataDirectory, recursive: true);
-        _pipeName.Dispose();
     }
 
     private static string FindRoot()
