@@ -41,6 +41,20 @@ public sealed class ServiceStateTests
         }
     }
 
+    /// <summary>
+    /// Connected, then stopped through the tunnel behind the model's back: a drop it did not ask
+    /// for. The service allows eight connections and the tests' clients stay, so no other is opened.
+    /// </summary>
+    private static async Task<(MainViewModel Model, TunnelServiceClient Tunnel)> DroppedAsync()
+    {
+        var (vm, tunnel) = await OpenAsync();
+        vm.ToggleConnectionCommand.Execute(null);
+        await Harness.Until(() => vm.ConnState == ConnState.Connected, 40);
+        await tunnel.StopAsync();
+        await Harness.Until(() => vm.ConnState == ConnState.Disconnected, 40);
+        return (vm, tunnel);
+    }
+
     /// <summary>Signs out, which stops the tunnel and leaves this model nothing to start later.</summary>
     private static async Task CloseAsync(MainViewModel vm, TunnelServiceClient tunnel)
     {
@@ -82,12 +96,7 @@ public sealed class ServiceStateTests
     [AvaloniaFact]
     public async Task AConnectByHandWhileTheReconnectWaitsIsNotStartedAgain()
     {
-        var (vm, tunnel) = await OpenAsync();
-        vm.ToggleConnectionCommand.Execute(null);
-        await Harness.Until(() => vm.ConnState == ConnState.Connected, 40);
-
-        await (await PipeAsync()).StopAsync();
-        await Harness.Until(() => vm.ConnState == ConnState.Disconnected, 40);
+        var (vm, tunnel) = await DroppedAsync();
         var dropped = DateTime.UtcNow;
         vm.ToggleConnectionCommand.Execute(null);
         await Harness.Until(() => vm.ConnState == ConnState.Connected, 4);
@@ -103,13 +112,7 @@ public sealed class ServiceStateTests
     [AvaloniaFact]
     public async Task TurningReconnectOffWhileItsLoopWaitsStartsNoTry()
     {
-        var (vm, tunnel) = await OpenAsync();
-        vm.ToggleConnectionCommand.Execute(null);
-        await Harness.Until(() => vm.ConnState == ConnState.Connected, 40);
-
-        // A stop the model did not ask for; the service allows eight connections, and clients stay.
-        await tunnel.StopAsync();
-        await Harness.Until(() => vm.ConnState == ConnState.Disconnected, 40);
+        var (vm, tunnel) = await DroppedAsync();
         var dropped = DateTime.UtcNow;
         vm.AutoReconnectEnabled = false;
         var started = false;
