@@ -80,8 +80,9 @@ public partial class MainViewModel : ViewModelBase
                 var m = Math.Max(1, (int)Math.Ceiling(l.TotalMinutes));
                 text = $"Соединение будет разорвано через {m} мин — {corp.ReasonText}";
             }
-            // A null text clears a warning left from an earlier pass.
-            Dispatcher.UIThread.Post(() => SessionWarning = text);
+            // A null text clears a warning left from an earlier pass. A pass whose watcher was
+            // replaced meanwhile posts nothing, so its warning does not outlive the policy change.
+            Dispatcher.UIThread.Post(() => { if (!token.IsCancellationRequested) SessionWarning = text; });
             await Task.Delay(TimeSpan.FromSeconds(30), token).ConfigureAwait(false);
         }
     }
