@@ -26,19 +26,12 @@ public sealed class ServiceStateTests
         return (vm, tunnel);
     }
 
-    /// <summary>A client on the pipe; off Windows a new connection may be reset, and it dials again.</summary>
+    /// <summary>A client on the pipe.</summary>
     private static async Task<TunnelServiceClient> PipeAsync()
     {
         var tunnel = new TunnelServiceClient();
-        for (var attempt = 1; ; attempt++)
-        {
-            try
-            {
-                await tunnel.AdoptExistingSessionAsync();
-                return tunnel;
-            }
-            catch (IOException) when (attempt < 5) { }
-        }
+        await ServiceFixture.DialAsync(() => tunnel.AdoptExistingSessionAsync());
+        return tunnel;
     }
 
     /// <summary>

@@ -58,6 +58,20 @@ public sealed class ServiceFixture : IDisposable
 
     public List<string> Log { get; } = new();
 
+    /// <summary>A client's first command; off Windows a new connection may be reset, and the client dials again.</summary>
+    public static async Task DialAsync(Func<Task> command)
+    {
+        for (var attempt = 1; ; attempt++)
+        {
+            try
+            {
+                await command();
+                return;
+            }
+            catch (IOException) when (attempt < 5) { }
+        }
+    }
+
     public void Dispose()
     {
         _service.Kill(entireProcessTree: true);

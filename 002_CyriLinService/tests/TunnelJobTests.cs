@@ -35,7 +35,7 @@ public sealed class TunnelJobTests(ServiceFixture service)
         public static async Task<Client> OpenAsync()
         {
             var client = new Client();
-            await client.Pipe.AdoptExistingSessionAsync();
+            await ServiceFixture.DialAsync(() => client.Pipe.AdoptExistingSessionAsync());
             return client;
         }
 
