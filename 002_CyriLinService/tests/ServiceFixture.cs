@@ -46,6 +46,10 @@ public sealed class ServiceFixture : IDisposable
             {
                 using var probe = new NamedPipeClientStream(".", "CyriLinTunnel", PipeDirection.InOut);
                 probe.Connect(500);
+                // Closed only once the service has answered: off Windows, a first connection that
+                // is gone when the service takes it ends the pipe's only instance, and with it the
+                // connection of the client that follows.
+                new StreamReader(probe).ReadLine();
                 return;
             }
             catch (Exception e) when (e is TimeoutException or IOException)
