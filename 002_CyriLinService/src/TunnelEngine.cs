@@ -249,12 +249,14 @@ public sealed class TunnelEngine
                 CreateNoWindow         = true,
             };
             p.Start();
-            var output = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
+            // Both streams are read while the process runs, so a full pipe never holds it up.
+            var stdout = p.StandardOutput.ReadToEndAsync();
+            var stderr = p.StandardError.ReadToEndAsync();
             // The test run gets 10 seconds; on timeout the whole process tree is killed.
             if (!p.WaitForExit(10_000)) { p.Kill(entireProcessTree: true); return null; }
             // Null means Xray accepted the config. Otherwise the returned text is stdout and
             // stderr combined.
-            return p.ExitCode == 0 ? null : output;
+            return p.ExitCode == 0 ? null : stdout.Result + stderr.Result;
         }
         catch (Exception e)
         {
