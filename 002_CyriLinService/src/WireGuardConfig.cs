@@ -31,6 +31,8 @@ public sealed record WireGuardConfig(
         int? mtu = null;
         var interfaceLines = new List<string>();
         var peerLines = new List<string>();
+        // Where the current peer's lines begin; its public_key goes there, ahead of them.
+        var peerStart = 0;
         var section = "";
 
         // Carriage returns from CRLF files are removed by Trim. Everything after '#' is treated as
@@ -46,6 +48,7 @@ public sealed record WireGuardConfig(
                 // Section names are lowercased, so [Interface] matches. Lines before any section
                 // are ignored.
                 section = line.Trim('[', ']').ToLowerInvariant();
+                peerStart = peerLines.Count;
                 continue;
             }
 
@@ -93,7 +96,7 @@ public sealed record WireGuardConfig(
                 switch (key)
                 {
                     case "publickey":
-                        peerLines.Add("public_key=" + ToHexKey(value));
+                        peerLines.Insert(peerStart, "public_key=" + ToHexKey(value));
                         break;
                     case "presharedkey":
                         peerLines.Add("preshared_key=" + ToHexKey(value));

@@ -144,10 +144,14 @@ public sealed class TunnelJobTests(ServiceFixture service)
     {
         const string wireGuard = "[Interface]\nPrivateKey = AAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAA=\nAddress = 10.8.0.2/32\n"
             + "[Peer]\nPublicKey = AAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAA=\nAllowedIPs = 0.0.0.0/0\nEndpoint = 192.0.2.1:51820\n";
+        // A peer may name its endpoint before its key; the endpoint is still that peer's.
+        var endpointFirst = wireGuard.Replace("PublicKey = AAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAA=\n", "")
+            + "PublicKey = AAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAA=\n";
         var client = await Client.OpenAsync();
         Assert.Equal("Резервные серверы не отвечают — попробуйте позже",
-            await client.ErrorAfter(() => client.Pipe.StartAsync(new VpnChannel.Reserve([wireGuard]))));
-        lock (service.Log) Assert.Contains(service.Log, line => line.Contains("соединился, но не пропускает трафик"));
+            await client.ErrorAfter(() => client.Pipe.StartAsync(new VpnChannel.Reserve([wireGuard, endpointFirst]))));
+        lock (service.Log) Assert.Contains(service.Log, line => line.Contains("1/2, проход 1: соединился, но не пропускает трафик"));
+        lock (service.Log) Assert.Contains(service.Log, line => line.Contains("2/2, проход 1: соединился, но не пропускает трафик"));
 
         Assert.Equal("Резервные серверы не отвечают — попробуйте позже",
             await client.ErrorAfter(() => client.Pipe.StartAsync(new VpnChannel.Reserve(["not a config"]))));
