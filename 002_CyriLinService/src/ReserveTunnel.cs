@@ -16,6 +16,8 @@ public sealed class ReserveTunnel : IDisposable
     static readonly TimeSpan HelperStartTimeout = TimeSpan.FromSeconds(15);
     readonly ILogger _logger;
     Process? _helper;
+    // A get reply that ran out of time midway still has lines to come, up to its empty line.
+    bool _unfinishedReply;
 
     public ReserveTunnel(ILogger logger) => _logger = logger;
 
@@ -89,12 +91,13 @@ public sealed class ReserveTunnel : IDisposable
         });
         if (_helper is null) { _logger.LogError("Не удалось запустить резервный движок"); return false; }
         // Redirected stderr has to be read, or the helper can block once the pipe fills. The loop
-        // ends when the stream closes.
+        // reads this helper's stream, whatever the field holds later, and ends when it closes.
+        var stderr = _helper.StandardError;
         _ = Task.Run(async () =>
         {
             while (true)
             {
-                string? line = await _helper.StandardError.ReadLineAsync().ConfigureAwait(false);
+                string? line = await stderr.ReadLineAsync().ConfigureAwait(false);
                 if (line is null) break;
                 _logger.LogWarning("awg: {Line}", line);
             }
@@ -174,9 +177,9 @@ public sealed class ReserveTunnel : IDisposable
         while (true)
         {
             string? line = await ReadLineAsync(TimeSpan.FromSeconds(3), cancel).ConfigureAwait(false);
-            if (line is null) return null;
+            if (line is null) { _unfinishedReply = true; return null; }
             // An empty line ends the get reply. A timeout or exit midway returns null, and the
-            // caller polls again.
+            // caller polls again; the rest of the reply is read off before the next answer.
             if (line.Length == 0) break;
             builder.AppendLine(line);
         }
@@ -191,6 +194,8 @@ public sealed class ReserveTunnel : IDisposable
             using CancellationTokenSource deadline =
                 CancellationTokenSource.CreateLinkedTokenSource(cancel);
             deadline.CancelAfter(timeout);
+            while (_unfinishedReply)
+                _unfinishedReply = await _helper.StandardOutput.ReadLineAsync(deadline.Token).ConfigureAwait(false) is { Length: > 0 };
             // Both a timeout and a caller cancellation end in null here, because the bare catch
             // also takes cancellation. Callers treat null as no answer.
             return await _helper.StandardOutput.ReadLineAsync(deadline.Token).ConfigureAwait(false);
@@ -220,7 +225,7 @@ public sealed class ReserveTunnel : IDisposable
         {
             _logger.LogWarning(exception, "Резервный движок не остановился чисто");
         }
-        finally { _helper.Dispose(); _helper = null; Active = null; }
+        finally { _helper.Dispose(); _helper = null; Active = null; _unfinishedReply = false; }
     }
 
     public void Dispose() => Stop();
