@@ -135,7 +135,7 @@ public sealed class SingBoxTunnel : IDisposable
             AdapterName, (int)AdapterReleaseWait.TotalSeconds);
     }
 
-    public void Dispose() => Stop();
+    public void Dispose() => _process.Dispose();
 
     /// <summary>
     /// Режим стека виртуального адаптера. <c>mixed</c> — штатный. Файл в общем каталоге

@@ -651,6 +651,7 @@ public sealed class TunnelEngine
         StopWatchingNetwork();
         // Resets the per-connection state the watchdog and revivals read.
         _carryWatch?.Cancel();
+        _carryWatch?.Dispose();
         _carryWatch = null;
         _pinnedGateway = null;
         _tunnelRevivals = 0;
@@ -820,6 +821,7 @@ public sealed class TunnelEngine
         NetworkChange.NetworkAddressChanged -= OnNetworkAddressChanged;
         // Drops a rebuild still pending from before the stop.
         _networkChangeDebounce?.Cancel();
+        _networkChangeDebounce?.Dispose();
         _networkChangeDebounce = null;
     }
 
@@ -828,16 +830,19 @@ public sealed class TunnelEngine
         // Each event cancels the rebuild still pending from the previous one, so only the last
         // event of a burst acts.
         _networkChangeDebounce?.Cancel();
+        _networkChangeDebounce?.Dispose();
         if (_serviceStopping.IsCancellationRequested) return;
         var debounce = CancellationTokenSource.CreateLinkedTokenSource(_serviceStopping.Token);
         _networkChangeDebounce = debounce;
+        // Taken before the run, since the source is disposed once the next event cancels it.
+        var token = debounce.Token;
         _ = Task.Run(async () =>
         {
             try
             {
                 // Address changes come in bursts; act once the network has settled.
-                await Task.Delay(TimeSpan.FromSeconds(2.5), debounce.Token).ConfigureAwait(false);
-                await RebuildAfterNetworkChangeAsync(debounce.Token).ConfigureAwait(false);
+                await Task.Delay(TimeSpan.FromSeconds(2.5), token).ConfigureAwait(false);
+                await RebuildAfterNetworkChangeAsync(token).ConfigureAwait(false);
             }
             catch (OperationCanceledException)
             {
@@ -1008,6 +1013,7 @@ public sealed class TunnelEngine
     private void StartCarryWatchdog()
     {
         _carryWatch?.Cancel();
+        _carryWatch?.Dispose();
         if (_serviceStopping.IsCancellationRequested) return;
         _carryWatch = CancellationTokenSource.CreateLinkedTokenSource(_serviceStopping.Token);
         var cancel = _carryWatch.Token;
@@ -1126,7 +1132,8 @@ public sealed class TunnelEngine
                 // address. The worst case is four addresses × 6 s = 24 seconds.
                 if (code >= 200 && code < 500) return true;
             }
-            catch (Exception)
+            // A stop or a new connect ends the check, rather than counting as a miss.
+            catch (Exception) when (!cancel.IsCancellationRequested)
             {
             }
         }
@@ -1145,7 +1152,7 @@ public sealed class TunnelEngine
                 // next service, and null means none answered.
                 if (IPAddress.TryParse(text, out _)) return text;
             }
-            catch (Exception)
+            catch (Exception) when (!cancel.IsCancellationRequested)
             {
             }
         }
