@@ -24,9 +24,9 @@ public sealed record PersonalServer(
     string SpiderX = "/")
 {
     /// <summary>
-    /// Returns a normalised copy or throws the shared Invalid() error. The host is IDN-lowercased,
-    /// the VLESS id is canonical, the short id is lowercase, and REALITY gets a default
-    /// fingerprint.
+    /// Returns a normalised copy or throws the shared Invalid() error. Host names are
+    /// IDN-lowercased, the VLESS id is canonical, the short id is lowercase, and REALITY gets a
+    /// default fingerprint.
     /// </summary>
     public PersonalServer Validated()
     {
@@ -53,18 +53,19 @@ public sealed record PersonalServer(
             throw Invalid();
         if (Transport == "tcp" && (Path != "" || HttpHost != "" || ServiceName != "" || Authority != "" || Mode != ""))
             throw Invalid();
+        var httpHost = HttpHost;
         if (Transport is "ws" or "xhttp")
         {
             if ((Path.Length > 0 && (!Path.StartsWith('/') || Path.StartsWith("//", StringComparison.Ordinal)))
                 || ServiceName != "" || Authority != "" || (Transport == "ws" && Mode != "") ||
                 (Transport == "xhttp" && Mode is not ("" or "auto" or "packet-up" or "stream-up" or "stream-one")))
                 throw Invalid();
-            if (HttpHost.Length > 0) HostName(HttpHost);
+            if (HttpHost.Length > 0) httpHost = HostName(HttpHost);
         }
 
         if (Transport == "grpc" && (Path != "" || HttpHost != "" || Mode is not ("" or "gun" or "multi")))
             throw Invalid();
-        if (Authority.Length > 0) HostName(Authority);
+        var authority = Authority.Length > 0 ? HostName(Authority) : Authority;
         var host = HostName(Host);
         var serverName = HostName(ServerName);
         // An empty fingerprint means none is set, and it is omitted from the engine config unless
@@ -105,7 +106,7 @@ public sealed record PersonalServer(
 
             return this with
             {
-                Host = host, ServerName = serverName, Credential = id.ToString("D"), ShortId = (ShortId ?? "").ToLowerInvariant(),
+                Host = host, ServerName = serverName, HttpHost = httpHost, Authority = authority, Credential = id.ToString("D"), ShortId = (ShortId ?? "").ToLowerInvariant(),
                 Fingerprint = Security == "reality" && Fingerprint.Length == 0 ? "chrome" : Fingerprint
             };
         }
