@@ -657,6 +657,9 @@ namespace CyriLin.ViewModels
             TelegramAvatarDataUri = null;
             _awgConfigsJson = null;
             _xrayConfigsJson = null;
+            _protusKey = null;
+            OnPropertyChanged(nameof(HasProtusKey));
+            ApplyCorporate(null);
             _sessionToken = null;
             // Generation grows here too, since the token is dropped.
             _sessionGeneration++;
@@ -666,8 +669,9 @@ namespace CyriLin.ViewModels
             EmailCodeSent = false;
             AuthStage = AuthStage.Idle;
             _expectedDisconnect = true;            // отвязка учётки — это не обрыв
-            _tunnel.StopAsync();
-            ConnState = ConnState.Disconnected;
+            // Disconnected comes with the tunnel's own status once it has stopped.
+            if (ConnState != ConnState.Disconnected) ConnState = ConnState.Disconnecting;
+            _ = _tunnel.StopAsync();
 
             // Cleared last, so the in-memory sign-out has already happened when Clear fails.
             if (!Session.Clear())
