@@ -179,8 +179,8 @@ public partial class MainViewModel : ViewModelBase
             try { await Task.Delay(TimeSpan.FromSeconds(seconds), cancel); }
             catch (TaskCanceledException) { return; }
             // The timer runs on the thread pool, so clearing Toast is posted back to the UI
-            // thread.
-            Dispatcher.UIThread.Post(() => Toast = null);
+            // thread. A newer toast shown before the post runs has cancelled it and stays.
+            Dispatcher.UIThread.Post(() => { if (!cancel.IsCancellationRequested) Toast = null; });
         }, cancel);
     }
 
