@@ -195,7 +195,8 @@ public sealed class ReserveTunnel : IDisposable
                 CancellationTokenSource.CreateLinkedTokenSource(cancel);
             deadline.CancelAfter(timeout);
             while (_unfinishedReply)
-                _unfinishedReply = await _helper.StandardOutput.ReadLineAsync(deadline.Token).ConfigureAwait(false) is { Length: > 0 };
+                _unfinishedReply = await _helper.StandardOutput.ReadLineAsync(deadline.Token)
+                    .ConfigureAwait(false) is { Length: > 0 };
             // Both a timeout and a caller cancellation end in null here, because the bare catch
             // also takes cancellation. Callers treat null as no answer.
             return await _helper.StandardOutput.ReadLineAsync(deadline.Token).ConfigureAwait(false);
