@@ -1,7 +1,7 @@
 namespace CyriLin.Service;
 
 /// <summary>
-/// The total quota is PerServerSeconds times two, so 5 * 2 = 10 seconds.
+/// The total quota is PerServerSeconds times Sweeps, so 5 * 2 = 10 seconds.
 /// </summary>
 public static class ReserveChannel
 {
@@ -12,5 +12,5 @@ public static class ReserveChannel
     public const int Sweeps = 2;
 
     /// <summary>Общая квота резервного канала.</summary>
-    public const int ProbeSeconds = PerServerSeconds * 2;
+    public const int ProbeSeconds = PerServerSeconds * Sweeps;
 }

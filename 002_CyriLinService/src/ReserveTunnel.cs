@@ -11,7 +11,7 @@ namespace CyriLin.Service;
 public sealed class ReserveTunnel : IDisposable
 {
     public const string AdapterName = "LANDETROReserve";
-    static readonly TimeSpan HandshakeTimeout = TimeSpan.FromSeconds(5);
+    static readonly TimeSpan HandshakeTimeout = TimeSpan.FromSeconds(ReserveChannel.PerServerSeconds);
     static readonly TimeSpan PollInterval = TimeSpan.FromMilliseconds(250);
     static readonly TimeSpan HelperStartTimeout = TimeSpan.FromSeconds(15);
     readonly ILogger _logger;
@@ -39,7 +39,7 @@ public sealed class ReserveTunnel : IDisposable
         // The helper is started once. A profile that fails to parse, is refused, gets no handshake
         // or carries no traffic is skipped. After two full passes with no success the helper is
         // stopped.
-        for (int sweep = 1; sweep <= 2; sweep++)
+        for (int sweep = 1; sweep <= ReserveChannel.Sweeps; sweep++)
         {
             for (int index = 0; index < configs.Count; index++)
             {

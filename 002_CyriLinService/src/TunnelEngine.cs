@@ -528,7 +528,7 @@ public sealed class TunnelEngine
                     return;
                 }
                 // Shown to the user as an estimate: three configs give 3 × 2 × 15 = 90 seconds.
-                var total = configs.Count * 2 * 15;
+                var total = configs.Count * ReserveChannel.Sweeps * 15;
                 Publish(TunnelStatus.Connecting, $"Подбираю сервер (может занять до {total} секунд)");
                 if (!await _reserve.ConnectAsync(configs, _routes.ProbeReserveAsync, cancel).ConfigureAwait(false))
                 {
