@@ -799,7 +799,7 @@ public sealed class TunnelEngine
                 return false;
             }
             if (NetworkInterface.GetAllNetworkInterfaces()
-                .Any(nic => nic.Name.Equals("CyriLin", StringComparison.OrdinalIgnoreCase)))
+                .Any(nic => nic.Name.Equals(SingBoxTunnel.AdapterName, StringComparison.OrdinalIgnoreCase)))
                 return true;
             await Task.Delay(400, cancel).ConfigureAwait(false);
         }
