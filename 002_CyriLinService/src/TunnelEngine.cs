@@ -231,7 +231,7 @@ public sealed class TunnelEngine
     internal static Func<string, string?> ProbeXrayConfigStatic(ILogger logger) =>
         json => Probe(json, logger);
 
-    private static string? Probe(string json, ILogger _logger)
+    private static string? Probe(string json, ILogger logger)
     {
         // A fresh name per call, so concurrent probes never share a file.
         var path = Path.Combine(Path.GetTempPath(), $"landetro-probe-{Guid.NewGuid():N}.json");
@@ -260,7 +260,7 @@ public sealed class TunnelEngine
         }
         catch (Exception e)
         {
-            _logger.LogWarning("политика: проверить категории не удалось — {Error}", e.Message);
+            logger.LogWarning("политика: проверить категории не удалось — {Error}", e.Message);
             return null;
         }
         finally { try { File.Delete(path); } catch { } }
