@@ -48,9 +48,9 @@ internal static class RouteCover
                     || address.AddressFamily != System.Net.Sockets.AddressFamily.InterNetwork)
                     throw new ArgumentException(
                         "DNS Резерва несовместим с прямыми маршрутами");
-                byte[] raw0 = address.GetAddressBytes();
-                var id = (ulong)raw0[0] << 24 | (ulong)raw0[1] << 16
-                    | (ulong)raw0[2] << 8 | raw0[3];
+                byte[] dnsBytes = address.GetAddressBytes();
+                var dnsNumber = (ulong)dnsBytes[0] << 24 | (ulong)dnsBytes[1] << 16
+                    | (ulong)dnsBytes[2] << 8 | dnsBytes[3];
                 foreach (string entry in direct)
                 {
                     var parsed = CyriLin.Shared.DirectRouteEntry.Parse(entry);
@@ -62,7 +62,7 @@ internal static class RouteCover
                     var start = (ulong)bytes[0] << 24 | (ulong)bytes[1] << 16
                         | (ulong)bytes[2] << 8 | bytes[3];
                     ulong end = start + (1UL << (32 - int.Parse(parts[1]))) - 1;
-                    if (id >= start && id <= end)
+                    if (dnsNumber >= start && dnsNumber <= end)
                         throw new ArgumentException(
                             "Прямой маршрут пересекает DNS Резерва");
                 }

@@ -19,7 +19,7 @@ internal static class RouteCoverSelfTest
     /// Проверка ReserveProbeGuard: без своего маршрута зонд не запускается и
     /// ничего не удаляет, а сбой удаления маршрута не принимается.
     /// </summary>
-    internal static void Streaming()
+    internal static void ProbeGuard()
     {
         int probes = 0;
         int deletes = 0;
@@ -91,10 +91,10 @@ internal static class RouteCoverSelfTest
         if (!partialRefused) throw new InvalidOperationException("partial profile accepted");
         RouteCover.RequireDnsOutside(["[Interface]\nDNS = 9.9.9.9"], ["10.0.0.0/8"]);
 
-        bool refused0 = false;
+        bool dnsOverlapRefused = false;
         try { RouteCover.RequireDnsOutside(["[Interface]\nDNS = 1.1.1.1"], ["1.1.1.0/24"]); }
-        catch (ArgumentException) { refused0 = true; }
-        if (!refused0) throw new InvalidOperationException("DNS overlap accepted");
-        Streaming();
+        catch (ArgumentException) { dnsOverlapRefused = true; }
+        if (!dnsOverlapRefused) throw new InvalidOperationException("DNS overlap accepted");
+        ProbeGuard();
     }
 }
