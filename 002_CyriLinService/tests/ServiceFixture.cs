@@ -11,7 +11,7 @@ namespace CyriLin.Service.Tests;
 public sealed class ServiceFixture : IDisposable
 {
     public static readonly string Root = FindRoot();
-    private static readonly FileStream PipeName = Hold(Path.Combine(Path.GetTempPath(), "cyrilin-service-tests.lock"));
+    private static readonly FileStream PipeNameLock = Hold(Path.Combine(Path.GetTempPath(), "cyrilin-service-tests.lock"));
     public readonly string DataDirectory = Directory.CreateTempSubdirectory("cyrilin-service-").FullName;
     private readonly Process _service;
 
