@@ -236,7 +236,7 @@ public sealed partial class PipeService : BackgroundService
     }
 
     // Каждая строка проверяется до десериализации: превышение лимита закрывает только этот клиент.
-    // В отличие от ReadLineAsync, ошибка протокола не прерывает servicing loop и не закрывает другие каналы.
+    // В отличие от ReadLineAsync, ошибка протокола не прерывает цикл обслуживания и не закрывает другие каналы.
     private static async IAsyncEnumerable<string> ReadBoundedLines(
         StreamReader reader,
         [EnumeratorCancellation] CancellationToken cancel)
