@@ -343,8 +343,7 @@ public sealed class TunnelEngine
                     LogStep("Ищу ближайший вход");
                     Publish(TunnelStatus.Connecting, "Ищу ближайший вход");
                     await ProtusResolver.RefreshAsync(TimeSpan.FromSeconds(2.5), cancel).ConfigureAwait(false);
-                    var snap = ProtusEntries.Snapshot();
-                    var protusPort = _protus.Start(protusKey, snap.Servers);
+                    var protusPort = _protus.Start(protusKey, ProtusEntries.Snapshot().Servers);
                     // The Xray config carries this placeholder for the local port Protus chose.
                     // Without a key, the config is used as given.
                     xrayConfigJson = xrayConfigJson.Replace("__PROTUS_PORT__", protusPort.ToString());
@@ -539,8 +538,7 @@ public sealed class TunnelEngine
 
                 Publish(TunnelStatus.Connecting, null);
 
-                var wg = _reserve.Active;
-                if (!await _routes.ApplyReserveAsync(wg, networks, vpnNetworks, cancel).ConfigureAwait(false))
+                if (!await _routes.ApplyReserveAsync(_reserve.Active, networks, vpnNetworks, cancel).ConfigureAwait(false))
                 {
                     Fail("Не удалось настроить маршруты резервного канала");
                     await TearDownAsync().ConfigureAwait(false);
