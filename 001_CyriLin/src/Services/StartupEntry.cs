@@ -3,7 +3,7 @@ using Microsoft.Win32;
 
 namespace CyriLin.Services;
 
-// HKCU + ключ «Run» (REQ-991). На не-Windows — заглушка (над REQ-012).
+// HKCU + ключ «Run». На не-Windows ничего не делает.
 public static class StartupEntry
 {
     private const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";

@@ -33,7 +33,7 @@ public sealed record DirectNode(string Endpoint, string Config)
 
     /// <summary>
     /// Человекочитаемое имя узла по endpoint — детерминированно: один и тот же
-    /// сервер всегда носит одну и ту же метку (REQ-131). Четырёхзначный
+    /// сервер всегда носит одну и ту же метку. Четырёхзначный
     /// номер из диапазона 1000–9999, как в LANDETRO-блоке «Сеть». Стабильный FNV-1a, а
     /// не string.GetHashCode() — тот не гарантирует метку между запусками.
     /// </summary>
@@ -60,7 +60,7 @@ public sealed record DirectNode(string Endpoint, string Config)
 /// <summary>Разбор источников списка.</summary>
 public static class SubscriptionCatalog
 {
-    /// <summary>Имя сетевого пробела [1 §2.2]: его конфиг идёт в режим Cascade.</summary>
+    /// <summary>Имя общей сети: её конфиг идёт в режим Cascade.</summary>
     public const string CascadeRemark = "LANDETRO AI Network";
 
     /// <summary>
@@ -91,20 +91,19 @@ public static class SubscriptionCatalog
             // If several entries carry this name, the last one wins, even when its Config is null,
             // and it never becomes a direct node.
             if (string.Equals(item.Name, CascadeRemark, StringComparison.Ordinal))
-                // Имя сравнивается точно (REQ-970). Без «общих» пробелов
-                // в интерфейсе — только конфигурация для Automatic/Cascade.
+                // Имя сравнивается точно. Общая сеть не показывается
+                // в интерфейсе — это только конфигурация для Automatic/Cascade.
                 config = item.Config;
             else if (item.Config is { } itemConfig && EndpointOf(itemConfig) is { } direct)
                 // Прямым узлом остаётся любой сервер из списка: индивидуально
-                // выбираемые записи не прячутся за режимом подключения
-                // (REQ-100/-110/-120/-130).
+                // выбираемые записи не прячутся за режимом подключения.
                 nodes.Add(new DirectNode(direct, itemConfig));
         }
 
         return (config, nodes);
     }
 
-    /// <summary>host:port сервера конфигурации; для не-серверных outbound `null` (REQ-131).</summary>
+    /// <summary>host:port сервера конфигурации; для не-серверных outbound `null`.</summary>
     public static string? EndpointOf(string config)
     {
         JsonDocument doc;
@@ -143,7 +142,7 @@ public static class SubscriptionCatalog
                     && settings.ValueKind == JsonValueKind.Object)
                 {
                     // vnext-формат (Xray vless/vmess): берётся первый элемент массива
-                    // серверов (REQ-131, REQ-710).
+                    // серверов.
                     if (FirstOf(settings, "vnext") is { } vnextNode
                         && Read(vnextNode) is { } vnext)
                     {

@@ -1,5 +1,5 @@
 // Чистые функции для конфигурации режимов поверх конфига подписки.
-// Платформенно-независимы → модульные тесты (REQ-121, -910, -920, -940).
+// Платформенно-независимы.
 
 using System.Text.Json;
 using CyriLin.Models;
@@ -10,8 +10,8 @@ namespace CyriLin.Services;
 public static class SubscriptionConfigs
 {
     /// <summary>
-    /// reserveConfigs: массив <c>{ "conf": "&lt;полный VLESS-URI&gt;", ... }</c> (из REQ-113).
-    /// Порядок соблюдается; любые сбои → [] (REQ-702). Корень не массив → тоже [].
+    /// reserveConfigs: массив <c>{ "conf": "&lt;полный VLESS-URI&gt;", ... }</c>.
+    /// Порядок соблюдается; любые сбои → []. Корень не массив → тоже [].
     /// </summary>
     public static IReadOnlyList<string> ReserveConfigs(string? json)
     {
@@ -40,7 +40,7 @@ public static class SubscriptionConfigs
         return result;
     }
 
-    /// <summary>Какой конфигурации подключаться (REQ-910): для прямого узла — его
+    /// <summary>Какой конфигурации подключаться: для прямого узла — его
     /// сохранённая, иначе — конфигурация сети из подписки.</summary>
     public static string? SelectXrayConfig(string json, ConnectionTarget target)
         => target.Kind == TargetKind.Node ? target.Node?.Config : SubscriptionCatalog.Parse(json).config;
