@@ -466,7 +466,7 @@ namespace CyriLin.ViewModels
         }
 
         public string ReserveTooltip => ReserveDeniedByCompany
-            ? "Недоступно в корпоративном доступе. Обратитесь к администратору вашей компании"
+            ? CorporateAccess.ReserveDeniedMessage
             : "Резервный канал";
 
         /// <summary>

@@ -72,7 +72,7 @@ public partial class MainViewModel : ViewModelBase
             if (!settings.ReserveAllowed)
             {
                 await Dispatcher.UIThread.InvokeAsync(() =>
-                    reject("Недоступно в корпоративном доступе. Обратитесь к администратору вашей компании"));
+                    reject(CorporateAccess.ReserveDeniedMessage));
                 return;
             }
 

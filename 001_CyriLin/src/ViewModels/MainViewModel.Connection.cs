@@ -630,7 +630,7 @@ public partial class MainViewModel : ViewModelBase
         }
         if (Corporate is { ReserveAllowed: false })
         {
-            ShowToast("Недоступно в корпоративном доступе. Обратитесь к администратору вашей компании", 5);
+            ShowToast(CorporateAccess.ReserveDeniedMessage, 5);
             return;
         }
         IsReserveConfirmOpen = true;
