@@ -494,7 +494,7 @@ namespace CyriLin.ViewModels
             var cancel = new CancellationTokenSource();
             _sessionWatch = cancel;
             var token = cancel.Token;
-            _ = Task.Run(() => VerifyLiveAsync(token), token);
+            _ = Task.Run(() => WatchSessionAsync(token), token);
         }
 
         /// Политика компании для туннеля в виде JSON; null — политики нет.

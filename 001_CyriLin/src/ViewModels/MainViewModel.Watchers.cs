@@ -49,7 +49,7 @@ public partial class MainViewModel : ViewModelBase
 
     #endregion
 
-    private async Task VerifyLiveAsync(CancellationToken token)
+    private async Task WatchSessionAsync(CancellationToken token)
     {
         // --- session watchdog: обрыв по дисциплине компании / окнам доступа ---
         while (!token.IsCancellationRequested)
