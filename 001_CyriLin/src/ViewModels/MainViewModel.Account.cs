@@ -227,7 +227,6 @@ namespace CyriLin.ViewModels
             OnPropertyChanged(nameof(ModeColor));
             OnPropertyChanged(nameof(ModeBrush));
             OnPropertyChanged(nameof(PendingBrush));
-            OnPropertyChanged(nameof(StateWordBrush));
             OnPropertyChanged(nameof(ModeHaloBrush));
         }
 
