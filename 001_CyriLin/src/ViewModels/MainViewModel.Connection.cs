@@ -21,11 +21,7 @@ public partial class MainViewModel : ViewModelBase
     {
         Servers.Clear();
         foreach (var row in _directNodes
-            .Select(node =>
-            {
-                var n = node;
-                return new NodeRow(n, _nodeLatency.TryGetValue(node.Endpoint, out var c) ? c : null);
-            })
+            .Select(node => new NodeRow(node, _nodeLatency.TryGetValue(node.Endpoint, out var latency) ? latency : null))
             .OrderBy(row => row.LatencyMs ?? int.MaxValue))
             Servers.Add(row);
 

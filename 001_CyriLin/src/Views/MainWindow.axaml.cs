@@ -110,8 +110,7 @@ public partial class MainWindow : Window {
 
         // The view model is captured before the await, so the dialog's result is applied to the
         // view model that was current when the button was clicked.
-        var context = DataContext;
-        var vm = context as MainViewModel;
+        var vm = DataContext as MainViewModel;
         // With no view model the && short-circuits, so no dialog is shown. confirmed can be true
         // only when vm is non-null, which is why vm! below holds.
         var confirmed = vm is not null
@@ -124,8 +123,7 @@ public partial class MainWindow : Window {
     }
 
     private async void OnConnectPersonalAuto(object? sender, RoutedEventArgs e) {
-        var context = DataContext;
-        var vm = context as MainViewModel;
+        var vm = DataContext as MainViewModel;
         var confirmed = vm is not null
             && await Confirm(
                 "Подключить свои серверы?",
