@@ -20,7 +20,7 @@ public partial class MainViewModel : ViewModelBase
         Action rejectPendingSwitch,
         Action showCorporateWindowClosed,
         Action requireLogin,
-        Func<(string[] Direct, bool Corporate, string? Options, bool ReserveAllowed)> readSwitchSettings,
+        Func<(string[] Direct, bool Corporate, string? Policy, bool ReserveAllowed)> readSwitchSettings,
         Action rejectReserveRoutes,
         Action handleStartFailure)
     {
@@ -119,7 +119,7 @@ public partial class MainViewModel : ViewModelBase
                 Dispatcher.UIThread.Post(() => reject("Protus не подключён к этому аккаунту — обратитесь в поддержку"));
                 return;
             }
-            channel = new VpnChannel.Main(ProtusXrayConfig, protusKey, settings.Options, direct, settings.Corporate);
+            channel = new VpnChannel.Main(ProtusXrayConfig, protusKey, settings.Policy, direct, settings.Corporate);
         }
         else
         {
@@ -129,7 +129,7 @@ public partial class MainViewModel : ViewModelBase
                 Dispatcher.UIThread.Post(() => reject("Нет активного доступа — войдите заново"));
                 return;
             }
-            channel = new VpnChannel.Main(config, null, settings.Options, direct, settings.Corporate);
+            channel = new VpnChannel.Main(config, null, settings.Policy, direct, settings.Corporate);
         }
 
         await Dispatcher.UIThread.InvokeAsync(() =>
