@@ -30,11 +30,11 @@ public static class PersonalServerImporter
     private static PersonalImport ParseLink(string input)
     {
         if (input.Contains('\\') || !Uri.TryCreate(input, UriKind.Absolute, out var uri) || uri.Scheme is not ("vless" or "hysteria2" or "hy2") || uri.Host.Length == 0 || (uri.AbsolutePath.Length > 0 && uri.AbsolutePath != "/")) throw PersonalServer.Invalid();
-        var authority = input.IndexOf('@');
+        var atSign = input.IndexOf('@');
         var authorityStart = input.IndexOf("://", StringComparison.Ordinal) + 3;
         var authorityEnd = input.IndexOfAny(['/', '?', '#'], authorityStart);
         var userAuthority = authorityEnd < 0 ? input[authorityStart..] : input[authorityStart..authorityEnd];
-        if (authority < authorityStart || userAuthority.Count(c => c == '@') != 1) throw PersonalServer.Invalid();
+        if (atSign < authorityStart || userAuthority.Count(c => c == '@') != 1) throw PersonalServer.Invalid();
         var hostPort = userAuthority[(userAuthority.IndexOf('@') + 1)..];
         // Percent-encoded hosts and bracketed IPv6 literals are refused, so splitting on ':' below
         // yields at most a host and a port.
@@ -240,12 +240,12 @@ public static class PersonalServerImporter
             if (!new ReadOnlySpan<string>(new[] { "server", "auth", "tls.sni", "tls.insecure" }).Contains(full) || !values.TryAdd(full, Scalar(value))) throw PersonalServer.Invalid();
         }
         if (!values.TryGetValue("server", out var server) || !values.TryGetValue("auth", out var auth)) throw PersonalServer.Invalid();
-        var hp = server.Split(':'); if (hp.Length is < 1 or > 2 || hp[0].Length == 0) throw PersonalServer.Invalid();
+        var hostParts = server.Split(':'); if (hostParts.Length is < 1 or > 2 || hostParts[0].Length == 0) throw PersonalServer.Invalid();
         // NumberStyles.None allows digits only, with no sign or spaces.
-        var port = 443; if (hp.Length == 2 && (!int.TryParse(hp[1], NumberStyles.None, CultureInfo.InvariantCulture, out port) || port is < 1 or > 65_535)) throw PersonalServer.Invalid();
+        var port = 443; if (hostParts.Length == 2 && (!int.TryParse(hostParts[1], NumberStyles.None, CultureInfo.InvariantCulture, out port) || port is < 1 or > 65_535)) throw PersonalServer.Invalid();
         // This is checked after unquoting, so both false and 'false' pass.
         if (values.TryGetValue("tls.insecure", out var insecure) && insecure != "false") throw PersonalServer.Invalid();
-        var result = new PersonalServer("hysteria2", hp[0], port, auth, "tls", values.GetValueOrDefault("tls.sni", hp[0]), "", "", "", "", "tcp", "", "", "", "", "", "", "/").Validated();
+        var result = new PersonalServer("hysteria2", hostParts[0], port, auth, "tls", values.GetValueOrDefault("tls.sni", hostParts[0]), "", "", "", "", "tcp", "", "", "", "", "", "", "/").Validated();
         return [new PersonalImport(result, "Hysteria2 · " + result.Host)];
     }
 
