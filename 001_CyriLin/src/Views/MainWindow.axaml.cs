@@ -202,7 +202,7 @@ public partial class MainWindow : Window {
             while ((read = await stream.ReadAsync(buffer)) > 0) {
                 // The limit is checked before writing, so a file of exactly 1 MiB (1,048,576
                 // bytes, e.g. 128 full 8192-byte reads) is accepted and one more byte throws.
-                if (memory.Length + read > 1_048_576) {
+                if (memory.Length + read > PersonalServerImporter.MaximumBytes) {
                     throw new InvalidDataException();
                 }
                 memory.Write(buffer, 0, read);
