@@ -46,6 +46,7 @@ public sealed class AccountTests(AccountFixture api)
         Assert.Equal(AuthStage.LoggedIn, vm.AuthStage);
         Assert.Equal("@anna", vm.AccountTitle);
         Assert.True(vm.HasProtusKey);
+        Assert.Equal(["nl.example:443", "fi.example:443"], vm.Servers.Select(row => row.Node.Endpoint).Order().Reverse());
     }
 
     [AvaloniaFact]

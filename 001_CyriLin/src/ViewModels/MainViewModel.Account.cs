@@ -622,6 +622,7 @@ namespace CyriLin.ViewModels
                     {
                         ShowToast("Не удалось сохранить сессию на этом устройстве", 8);
                     }
+                    RebuildNodes();
                     break;
                 case AuthResult.NoSubscription:
                     AuthStage = AuthStage.NoSubscription;
